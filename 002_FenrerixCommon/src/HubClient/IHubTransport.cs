@@ -12,7 +12,7 @@ namespace Fenrerix.Common.HubClient
    {
       Task<bool> SendAsync(byte[] request, CancellationToken cancellationToken);
 
-      Task<(bool, int, string)> ReceiveAsync(CancellationToken cancellationToken);
+      Task<(bool result, int messageType, string payload)> ReceiveAsync(CancellationToken cancellationToken);
 
       void CloseConnection();
    }

@@ -41,6 +41,8 @@ namespace Fenrerix.MacOS.NativeWrappers
         }
 
         public string Name { get; }
+
+        public string SourceName => "inProcSymbol";
         public Task StartAsync(CancellationToken cancellationToken)
         {
             // Throws if the native export was not found, because the delegate is null.

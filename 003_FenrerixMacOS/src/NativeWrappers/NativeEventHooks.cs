@@ -12,7 +12,7 @@ namespace Fenrerix.MacOS.NativeWrappers;
 /// is active at a time. _isRegisteredForEvents tracks it under _eventRegistrationLock. Subscribers
 /// added here receive events only while that set is registered.
 /// </summary>
-public class NativeEventHooks : INativeEventHooks, IDisposable
+public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INativeDevicePerfEventSource, IDisposable
 {
     private readonly IMacOSNativeLib _macOSNativeLib;
     private readonly NativeEventSamplingFrequencies nativeEventSamplingFrequencies;
@@ -183,6 +183,27 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void UnregisterNetEventsCallback();
 
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void RegisterUserEventsCallback(
+      [MarshalAs(UnmanagedType.FunctionPtr)]
+      UserEventsCallback callback);
+
+    private delegate void UserEventsCallback(ref UserEventData eventData);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void UnregisterUserEventsCallback();
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void RegisterDevicePerfEventsCallback(
+      [MarshalAs(UnmanagedType.FunctionPtr)]
+      DevicePerfEventsCallback callback,
+      [MarshalAs(UnmanagedType.U4)] uint interval);
+
+    private delegate void DevicePerfEventsCallback(ref DevicePerfEventData eventData);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void UnregisterDevicePerfEventsCallback();
+
     #endregion
 
     /// <summary>
@@ -214,6 +235,8 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
         this._networkAdapterEventsHook = new NetworkAdapterEventsCallback(HandleNetworkAdapterEvent);
         this._networkEventsHook = new NetworkEventsCallback(HandleNetworkEvent);
         this._appUnresponsiveEventsHook = new AppUnresponsiveEventsCallback(HandleAppUnresponsiveEvent);
+        this._userEventsHook = new UserEventsCallback(HandleUserEvent);
+        this._devicePerfEventsHook = new DevicePerfEventsCallback(HandleDevicePerfEvent);
 
 
         // Register callbacks if fenrerix is enabled
@@ -255,6 +278,8 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
   private readonly NetworkAdapterEventsCallback _networkAdapterEventsHook;
   private readonly NetworkEventsCallback _networkEventsHook;
   private readonly AppUnresponsiveEventsCallback _appUnresponsiveEventsHook;
+  private readonly UserEventsCallback _userEventsHook;
+  private readonly DevicePerfEventsCallback _devicePerfEventsHook;
  #endregion
  
 #region Registration of event handlers from user/client
@@ -275,6 +300,12 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
   private event EventHandler<NetworkAdapterEvent>? NetworkAdapterEventHandler;
   private event EventHandler<NetworkEvent>? NetworkEventHandler;
   private event EventHandler<AppUnresponsiveEvent>? AppUnresponsiveEventHandler;
+
+  /// <summary>
+  /// The user and device performance subscribers, as the event sources declare them.
+  /// </summary>
+  public event EventHandler<UserEvent>? UserEventRecevied;
+  public event EventHandler<DevicePerfEvent>? DevicePerfEventReceived;
   
   /// <summary>
   /// A count of 1 makes it a mutual-exclusion lock guarding _isRegisteredForEvents and the native
@@ -399,6 +430,24 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
   public void RemoveResourceConsumerEventHandler(EventHandler<ResourceConsumerEvent> handler)
   {
     this.ResourceConsumerEventHandler -= handler;
+  }
+
+  public void AddUserEventHandler(EventHandler<UserEvent> handler)
+  {
+    this.UserEventRecevied += handler;
+  }
+  public void RemoveUserEventHandler(EventHandler<UserEvent> handler)
+  {
+    this.UserEventRecevied -= handler;
+  }
+
+  public void AddDevicePerfEventHandler(EventHandler<DevicePerfEvent> handler)
+  {
+    this.DevicePerfEventReceived += handler;
+  }
+  public void RemoveDevicePerfEventHandler(EventHandler<DevicePerfEvent> handler)
+  {
+    this.DevicePerfEventReceived -= handler;
   }
 
   public void AddAppUnresponsiveEventHandler(EventHandler<AppUnresponsiveEvent> handler)
@@ -544,6 +593,42 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
     UnregisterServiceEventsCallback named = this._macOSNativeLib.GetDelegateNamed<UnregisterServiceEventsCallback>("unregisterServiceEventsCallback");
     named.Invoke();
   }
+
+  private void RegisterSystemCrashEvents()
+  {
+    RegisterSystemCrashEventsCallback named = this._macOSNativeLib.GetDelegateNamed<RegisterSystemCrashEventsCallback>("registerSystemCrashEventsCallback");
+      named.Invoke(this._systemCrashEventsHook, this._nativeCacheOptions.Path, (uint) this.nativeEventSamplingFrequencies.SystemCrashCounters);
+  }
+
+  private void UnregisterSystemCrashEvents()
+  {
+    UnregisterSystemCrashEventsCallback named = this._macOSNativeLib.GetDelegateNamed<UnregisterSystemCrashEventsCallback>("unregisterSystemCrashEventsCallback");
+    named.Invoke();
+  }
+
+  private void RegisterUserEvents()
+  {
+    RegisterUserEventsCallback named = this._macOSNativeLib.GetDelegateNamed<RegisterUserEventsCallback>("registerUserEventsCallback");
+    named.Invoke(this._userEventsHook);
+  }
+
+  private void UnregisterUserEvents()
+  {
+    UnregisterUserEventsCallback named = this._macOSNativeLib.GetDelegateNamed<UnregisterUserEventsCallback>("unregisterUserEventsCallback");
+    named.Invoke();
+  }
+
+  private void RegisterDevicePerfEvents()
+  {
+    RegisterDevicePerfEventsCallback named = this._macOSNativeLib.GetDelegateNamed<RegisterDevicePerfEventsCallback>("registerDevicePerfEventsCallback");
+    named.Invoke(this._devicePerfEventsHook, (uint) this.nativeEventSamplingFrequencies.DevicePerfCounters);
+  }
+
+  private void UnregisterDevicePerfEvents()
+  {
+    UnregisterDevicePerfEventsCallback named = this._macOSNativeLib.GetDelegateNamed<UnregisterDevicePerfEventsCallback>("unregisterDevicePerfEventsCallback");
+    named.Invoke();
+  }
   
   #endregion
   
@@ -574,6 +659,9 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
           this.RegisterNetworkEvents();
           this.RegisterSystemUpdateEvents();
           this.RegisterServiceEvents();
+          this.RegisterSystemCrashEvents();
+          this.RegisterUserEvents();
+          this.RegisterDevicePerfEvents();
         }
         // Set only after every native registration call has returned.
         _isRegisteredForEvents = true;
@@ -607,6 +695,9 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
           this.UnregisterNetworkEvents();
           this.UnregisterSystemUpdateEvents();
           this.UnregisterServiceEvents();
+          this.UnregisterSystemCrashEvents();
+          this.UnregisterUserEvents();
+          this.UnregisterDevicePerfEvents();
         }
         
         _isRegisteredForEvents = false;
@@ -727,6 +818,22 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
     if (handler == null)
       return;
     handler((object) this, NetworkEvent.FromNative(eventData));
+  }
+
+  private void HandleUserEvent(ref UserEventData eventData)
+  {
+    var handler = this.UserEventRecevied;
+    if (handler == null)
+      return;
+    handler((object) this, UserEvent.FromNative(eventData));
+  }
+
+  private void HandleDevicePerfEvent(ref DevicePerfEventData eventData)
+  {
+    var handler = this.DevicePerfEventReceived;
+    if (handler == null)
+      return;
+    handler((object) this, DevicePerfEvent.FromNative(eventData));
   }
 
   private void HandleAppUnresponsiveEvent(ref AppUnresponsiveEventData eventData)

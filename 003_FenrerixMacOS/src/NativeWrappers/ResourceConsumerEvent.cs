@@ -17,7 +17,10 @@ namespace Fenrerix.MacOS.NativeWrappers
         public DeviceResourceConsumerData DeviceResourceConsumer;
         [MarshalAs(UnmanagedType.U4)]
         public uint AppResourceConsumerCount;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxAppResourceConsumerCount)]
         public AppResourceConsumerData[] AppResourceConsumerList;
+
+        public const int MaxAppResourceConsumerCount = 16;
     }
 
     public class ResourceConsumerEvent
