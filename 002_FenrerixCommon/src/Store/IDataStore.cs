@@ -29,5 +29,12 @@ namespace Fenrerix.Common.Store
       Task DeleteAsync(TableDefinition tableDefinition, List<string> keyList, CancellationToken cancellationToken);
 
       Task<int> GetRowCountAsync(TableDefinition tableDefinition, CancellationToken cancellationToken);
+
+      /// <summary>
+      /// As above, with the statement's values passed as named parameters.
+      /// </summary>
+      Task<List<Dictionary<string, string>>> QueryAsync(TableDefinition tableDefinition, string selectStatement, IDictionary<string, object> parameters, CancellationToken cancellationToken);
+
+      Task<int> ExecuteNonQueryAsync(TableDefinition tableDefinition, string commandText, IDictionary<string, object> parameters, CancellationToken cancellationToken);
    }
 }

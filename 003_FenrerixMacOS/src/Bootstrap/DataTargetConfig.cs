@@ -15,6 +15,7 @@ public static class DataTargetConfig
         services.AddSingleton<IEventDecorator, EventDecorator>();
         services.AddSingleton<ITargetFormatter, IntelligenceFormatter>();
         services.AddSingleton<IEventProcessor, DefaultEventProcessor>();
+        services.AddSingleton<ITargetQueue, TargetQueue>();
         services.AddSingleton<IEventRouter, EventRouter>();
         return services;
     }

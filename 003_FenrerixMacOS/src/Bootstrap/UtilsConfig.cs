@@ -1,6 +1,7 @@
 using Fenrerix.Common.HubClient;
 using Fenrerix.Common.Logging;
 using Fenrerix.Common.OsQuery;
+using Fenrerix.Common.Store;
 using Fenrerix.Common.Utils;
 using Fenrerix.MacOS.HubClient;
 using Fenrerix.MacOS.NativeWrappers;
@@ -31,6 +32,7 @@ public static class UtilsConfig
         services.AddSingleton<IHubTransport, HubTransport>();
         services.AddSingleton<IHubClient, HubClient.HubClient>();
         services.AddSingleton<IFenrerixConfigProvider, FenrerixConfigProvider>();
+        services.AddSingleton<IDataStore, SqliteDataStore>();
         return services;
     }
 }
