@@ -3,6 +3,13 @@ using Fenrerix.Common.Options;
 using Fenrerix.Common.Targets;
 using Fenrerix.MacOS.HubClient;
 using Fenrerix.MacOS.Utils;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
@@ -36,5 +43,106 @@ public static class TestHost
         var hubClient = PreConfiguredHubClient(TempFolder(),
             new HubSettings { HMAC = "key", Email = email, DeviceOwnership = HubSettings.DeviceOwnershipState.CorporateDedicated });
         return new EventDecorator(new EventDecorationAttributesGetter(NullLogger<EventDecorationAttributesGetter>.Instance), hubClient);
+    }
+
+    /// <summary>
+    /// The program's own host (Program.CreateHostBuilder, its appsettings.json and bootstrap), with its
+    /// paths moved into a temporary folder and the given settings on top. It is built, not started.
+    /// </summary>
+    public static IHost ProgramHost(string folder, Dictionary<string, string?> settings, string? trustedCertificate = null)
+    {
+        var createHostBuilder = typeof(Worker).Assembly.GetType("Fenrerix.Program")!
+            .GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var builder = (IHostBuilder)createHostBuilder.Invoke(null, null)!;
+        var paths = new Dictionary<string, string?>
+        {
+            ["DataStoreOptions:Path"] = Path.Combine(folder, "store"),
+            ["NativeCacheOptions:Path"] = Path.Combine(folder, "cache"),
+            ["UdsCommunicationSettings:SocketPath"] = Path.Combine(folder, "hub.sock"),
+            ["UdsCommunicationSettings:MaxRetryNumber"] = "50",
+            ["UdsCommunicationSettings:ConnectionRetryIntervalInMilliseconds"] = "100",
+            ["FenrerixDisablementOptions:FlagFilePath"] = Path.Combine(folder, "disabled"),
+            ["OsQueryOptions:ConfigPath"] = Path.Combine(folder, "osquery", "osquery.conf"),
+            ["IntelligenceOptions:SendFrequencyInSeconds"] = "1",
+            ["IntelligenceOptions:FastSendFrequencyInSeconds"] = "1",
+            ["IntelligenceOptions:RemoteConfigPollIntervalInSeconds"] = "1",
+        };
+        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(paths.Concat(settings)));
+        if (trustedCertificate != null)
+        {
+            // The program trusts the stand-in's certificate through SSL_CERT_FILE, which a running test
+            // process can no longer set; its HTTP clients trust that one certificate instead.
+            var thumbprint = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPem(File.ReadAllText(trustedCertificate)).Thumbprint;
+            builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() =>
+                new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint == thumbprint })));
+        }
+
+        return builder.Build();
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Waits until the condition holds, or fails after the timeout.
+    /// </summary>
+    public static async Task WaitFor(Func<bool> condition, string what, int seconds = 30)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.Elapsed > TimeSpan.FromSeconds(seconds))
+            {
+                throw new TimeoutException($"Timed out waiting for {what}");
+            }
+
+            await Task.Delay(100);
+        }
+    }
+}
+
+/// <summary>
+/// A stand-in (stubs/) run as its own process; what it prints is collected line by line.
+/// </summary>
+public sealed class StandInProcess : IDisposable
+{
+    private readonly Process process;
+    private readonly List<string> lines = [];
+
+    public StandInProcess(string project, string arguments)
+    {
+        // The stand-ins are built beside the tests: tests/Fenrerix.Tests/bin/<cfg>/net10.0 -> stubs/<project>/bin/<cfg>/net10.0.
+        var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+        var root = testOutput.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
+        var output = Path.Combine(root, "stubs", project, "bin", testOutput.Parent.Name, testOutput.Name);
+        var dll = Directory.GetFiles(output, "*.StandIn.dll").Single();
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
+        })!;
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public List<string> Lines { get { lock (lines) return lines.ToList(); } }
+
+    public Task WaitForLine(string text, int seconds = 30) =>
+        TestHost.WaitFor(() => Lines.Any(l => l.Contains(text)), $"'{text}'; it printed:\n{string.Join("\n", Lines.TakeLast(20))}", seconds);
+
+    public void Dispose()
+    {
+        if (!process.HasExited)
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
     }
 }

@@ -1,5 +1,7 @@
+using Fenrerix.Common;
 using Fenrerix.Common.Targets;
 using Fenrerix.Common.Targets.Intelligence;
+using Fenrerix.Common.UemClient;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Fenrerix.MacOS.Bootstrap;
@@ -12,11 +14,22 @@ public static class DataTargetConfig
 {
     public static IServiceCollection ConfigureDataTargets(IServiceCollection services)
     {
+        foreach (var name in new[] { "uem", "deployment", "accessToken", "eventProxy", "config" })
+        {
+            services.AddHttpClient(name);
+        }
+
+        services.AddSingleton<IIntelligenceAuthTokenProvider, IntelligenceAuthTokenProvider>();
+        // One client serves both sending and the remote config, so they share its token and deployment cache.
+        services.AddSingleton<IntelligenceClient>();
+        services.AddSingleton<IEventProxy>(provider => provider.GetRequiredService<IntelligenceClient>());
+        services.AddSingleton<IFenrerixRemoteConfigProvider>(provider => provider.GetRequiredService<IntelligenceClient>());
         services.AddSingleton<IEventDecorator, EventDecorator>();
         services.AddSingleton<ITargetFormatter, IntelligenceFormatter>();
         services.AddSingleton<IEventProcessor, DefaultEventProcessor>();
         services.AddSingleton<ITargetQueue, TargetQueue>();
         services.AddSingleton<IEventRouter, EventRouter>();
+        services.AddSingleton<IDataTarget, IntelligenceForwarder>();
         return services;
     }
 }

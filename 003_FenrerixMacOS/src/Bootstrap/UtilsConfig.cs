@@ -1,3 +1,4 @@
+using Fenrerix.Common;
 using Fenrerix.Common.HubClient;
 using Fenrerix.Common.Logging;
 using Fenrerix.Common.OsQuery;
@@ -31,7 +32,10 @@ public static class UtilsConfig
         services.AddSingleton<ILogEventSink, NativeLogger>();
         services.AddSingleton<IHubTransport, HubTransport>();
         services.AddSingleton<IHubClient, HubClient.HubClient>();
+        services.AddSingleton<IFenrerixRemoteConfigWatcher, FenrerixRemoteConfigWatcher>();
+        services.AddSingleton<IFenrerixDisablementMonitor, FenrerixDisablementMonitor>();
         services.AddSingleton<IFenrerixConfigProvider, FenrerixConfigProvider>();
+        services.AddSingleton<IMixedModeController, MixedModeController>();
         services.AddSingleton<IDataStore, SqliteDataStore>();
         return services;
     }

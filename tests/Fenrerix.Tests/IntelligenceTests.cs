@@ -1,0 +1,104 @@
+using Fenrerix.Common;
+using Fenrerix.Common.OsQuery;
+using Fenrerix.Common.Targets;
+using Fenrerix.MacOS.NativeWrappers;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace Fenrerix.Tests;
+
+/// <summary>
+/// The Intelligence and UEM stand-in (stubs/intelligence) on loopback, with the hub's key "k1".
+/// </summary>
+public sealed class IntelligenceStandIn : IDisposable
+{
+    public IntelligenceStandIn()
+    {
+        Folder = TestHost.TempFolder();
+        File.WriteAllText(Path.Combine(Folder, "hub.json"), "{\"HMAC\": \"k1\"}");
+        File.WriteAllText(Path.Combine(Folder, "config.json"), "{\"fenrerix_enabled\": true}");
+        Port = TestHost.FreePort();
+        Process = new StandInProcess("intelligence",
+            $"--port {Port} --cert {Folder}/cert.pem --hub-settings {Folder}/hub.json --config {Folder}/config.json");
+        Process.WaitForLine("listening").Wait();
+    }
+
+    public string Folder { get; }
+    public int Port { get; }
+    public StandInProcess Process { get; }
+
+    /// <summary>
+    /// The program's host, its hub settings pre-configured with the given key.
+    /// </summary>
+    public IHost Agent(string hmac) => TestHost.ProgramHost(TestHost.TempFolder(), new()
+    {
+        ["IntelligenceOptions:DeploymentEndpoint"] = $"127.0.0.1:{Port}",
+        ["HubSettings:HMAC"] = hmac,
+        ["HubSettings:DeviceUuid"] = "device-1",
+        ["HubSettings:BaseUrl"] = $"https://127.0.0.1:{Port}",
+        ["HubSettings:DeviceOwnership"] = "CorporateDedicated",
+    }, Path.Combine(Folder, "cert.pem"));
+
+    public void Dispose() => Process.Dispose();
+}
+
+public class IntelligenceTests(IntelligenceStandIn standIn) : IClassFixture<IntelligenceStandIn>
+{
+    private static async Task<(IDataTarget Forwarder, ITargetQueue Queue)> StartForwarding(IHost agent, string stackTrace)
+    {
+        await agent.Services.GetRequiredService<IFenrerixConfigProvider>().StartAsync(CancellationToken.None);
+        var queue = agent.Services.GetRequiredService<ITargetQueue>();
+        var crash = new SystemCrashEvent { CrashTime = 1700000000000, ProcessName = "kernel_task", StackTrace = stackTrace };
+        agent.Services.GetRequiredService<IEventRouter>().TryRouteToForwarder("macos_system_crash", "added", crash);
+        await TestHost.WaitFor(() => queue.GetQueueSize().Result == 1, "the record to be queued");
+        var forwarder = agent.Services.GetRequiredService<IEnumerable<IDataTarget>>().Single();
+        await forwarder.StartAsync(CancellationToken.None);
+        return (forwarder, queue);
+    }
+
+    [Fact]
+    public async Task QueuedRecordsReachTheServiceAsProtobufAndLeaveTheQueue()
+    {
+        using var agent = standIn.Agent("k1");
+        var (forwarder, queue) = await StartForwarding(agent, "trace-sent");
+
+        await standIn.Process.WaitForLine("trace-sent");
+        await TestHost.WaitFor(() => queue.GetQueueSize().Result == 0, "the queue to empty");
+        await forwarder.StopAsync(CancellationToken.None);
+
+        var line = standIn.Process.Lines.Single(l => l.Contains("trace-sent"));
+        Assert.Contains("\"type\": \"devices\"", line);
+        Assert.Contains("\"timestamp\": \"2023-11-14T22:13:20Z\"", line);
+    }
+
+    [Fact]
+    public async Task AWrongHmacGivesNoTokenAndTheRecordsStayQueued()
+    {
+        using var agent = standIn.Agent("wrong");
+        var (forwarder, queue) = await StartForwarding(agent, "trace-kept");
+
+        await standIn.Process.WaitForLine("does not match");
+        await Task.Delay(1500);
+        await forwarder.StopAsync(CancellationToken.None);
+
+        Assert.Equal(1, await queue.GetQueueSize());
+        Assert.DoesNotContain(standIn.Process.Lines, l => l.Contains("trace-kept"));
+    }
+
+    [Fact]
+    public async Task TheWatcherTakesTheServicesConfigAndRaisesTheChangeOnce()
+    {
+        using var agent = standIn.Agent("k1");
+        var watcher = agent.Services.GetRequiredService<IFenrerixRemoteConfigWatcher>();
+        var changes = 0;
+        watcher.FenrerixRemoteConfigChanged += (_, _) => Interlocked.Increment(ref changes);
+
+        var config = await agent.Services.GetRequiredService<IFenrerixRemoteConfigProvider>().GetConfig();
+        Assert.True(config.FenrerixEnabled);
+
+        await TestHost.WaitFor(() => watcher.CurrentFenrerixRemoteConfig.FenrerixEnabled, "the watcher to take the config");
+        await Task.Delay(2500);
+        Assert.Equal(1, changes);
+    }
+}
