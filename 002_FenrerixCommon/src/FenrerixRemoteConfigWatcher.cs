@@ -32,10 +32,10 @@ namespace Fenrerix.Common
 
                   await Task.Delay(interval, cancellation.Token);
                }
-               catch (OperationCanceledException)
+               catch (Exception) when (cancellation.IsCancellationRequested)
                {
                }
-               catch (Exception ex)
+               catch (Exception ex) when (!cancellation.IsCancellationRequested)
                {
                   logger.LogError("Error polling the remote config: {error}", ex.Message);
                }

@@ -51,6 +51,9 @@ public static class TestHost
     /// </summary>
     public static IHost ProgramHost(string folder, Dictionary<string, string?> settings, string? trustedCertificate = null)
     {
+        // Each host loads the native library and unloads it when disposed; one handle kept for the
+        // whole run keeps it loaded for the hosts that are still logging through it.
+        NativeLibraryHandle ??= new Fenrerix.MacOS.NativeWrappers.Utils.MacOSNativeLib();
         var createHostBuilder = typeof(Worker).Assembly.GetType("Fenrerix.Program")!
             .GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!;
         var builder = (IHostBuilder)createHostBuilder.Invoke(null, null)!;
@@ -79,6 +82,8 @@ public static class TestHost
 
         return builder.Build();
     }
+
+    private static Fenrerix.MacOS.NativeWrappers.Utils.MacOSNativeLib? NativeLibraryHandle;
 
     public static int FreePort()
     {
