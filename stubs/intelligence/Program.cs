@@ -37,8 +37,9 @@ var app = builder.Build();
 
 var signingKey = new SymmetricSecurityKey(RandomNumberGenerator.GetBytes(32));
 string Jwt(params Claim[] claims) => new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
-    issuer: "intelligence-stand-in", claims: claims, expires: DateTime.UtcNow.AddHours(1),
+    issuer: "intelligence-stand-in", claims: claims, expires: DateTime.UtcNow.AddMinutes(1),
     signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)));
+// Tokens last a minute, so the agent asks for a new one (signed with the hub's current key) every minute.
 bool Authorized(HttpRequest request) => request.Headers.Authorization.ToString().StartsWith("Bearer ");
 
 app.MapGet("/uem/v1/devices/{uuid}/intelligence-token", (string uuid, HttpRequest request) =>

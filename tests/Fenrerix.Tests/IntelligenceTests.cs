@@ -9,38 +9,59 @@ using Xunit;
 namespace Fenrerix.Tests;
 
 /// <summary>
-/// The Intelligence and UEM stand-in (stubs/intelligence) on loopback, with the hub's key "k1".
+/// The Intelligence and UEM stand-in (stubs/intelligence) on loopback, and on demand the hub stand-in
+/// (stubs/hub); both read the hub's settings file, whose key starts as "k1".
 /// </summary>
 public sealed class IntelligenceStandIn : IDisposable
 {
+    private StandInProcess? hub;
+
     public IntelligenceStandIn()
     {
         Folder = TestHost.TempFolder();
-        File.WriteAllText(Path.Combine(Folder, "hub.json"), "{\"HMAC\": \"k1\"}");
-        File.WriteAllText(Path.Combine(Folder, "config.json"), "{\"fenrerix_enabled\": true}");
         Port = TestHost.FreePort();
-        Process = new StandInProcess("intelligence",
-            $"--port {Port} --cert {Folder}/cert.pem --hub-settings {Folder}/hub.json --config {Folder}/config.json");
+        WriteHubSettings("k1", ownership: 1);
+        File.WriteAllText(Path.Combine(Folder, "config.json"), "{\"fenrerix_enabled\": true}");
+        Process = StandInProcess.StandIn("intelligence",
+            $"--port {Port} --cert {Folder}/cert.pem --hub-settings {Folder}/settings.json --config {Folder}/config.json");
         Process.WaitForLine("listening").Wait();
     }
 
     public string Folder { get; }
     public int Port { get; }
     public StandInProcess Process { get; }
+    public string HubSocket => Path.Combine(Folder, "hub.sock");
+
+    public void WriteHubSettings(string hmac, int ownership) => File.WriteAllText(Path.Combine(Folder, "settings.json"),
+        $"{{\"device_uuid\": \"device-1\", \"base_url\": \"https://127.0.0.1:{Port}\", \"HMAC\": \"{hmac}\", " +
+        $"\"device_ownership\": {ownership}, \"email\": \"user@example.com\"}}");
+
+    public StandInProcess Hub()
+    {
+        hub = StandInProcess.StandIn("hub", $"--socket {HubSocket} --settings {Folder}/settings.json");
+        hub.WaitForLine("listening").Wait();
+        return hub;
+    }
 
     /// <summary>
-    /// The program's host, its hub settings pre-configured with the given key.
+    /// The program's host. With a key its hub settings are pre-configured; without, it asks the hub stand-in.
     /// </summary>
-    public IHost Agent(string hmac) => TestHost.ProgramHost(TestHost.TempFolder(), new()
-    {
-        ["IntelligenceOptions:DeploymentEndpoint"] = $"127.0.0.1:{Port}",
-        ["HubSettings:HMAC"] = hmac,
-        ["HubSettings:DeviceUuid"] = "device-1",
-        ["HubSettings:BaseUrl"] = $"https://127.0.0.1:{Port}",
-        ["HubSettings:DeviceOwnership"] = "CorporateDedicated",
-    }, Path.Combine(Folder, "cert.pem"));
+    public IHost Agent(string? hmac = null) => TestHost.ProgramHost(TestHost.TempFolder(), hmac == null
+        ? new() { ["IntelligenceOptions:DeploymentEndpoint"] = $"127.0.0.1:{Port}", ["UdsCommunicationSettings:SocketPath"] = HubSocket }
+        : new()
+        {
+            ["IntelligenceOptions:DeploymentEndpoint"] = $"127.0.0.1:{Port}",
+            ["HubSettings:HMAC"] = hmac,
+            ["HubSettings:DeviceUuid"] = "device-1",
+            ["HubSettings:BaseUrl"] = $"https://127.0.0.1:{Port}",
+            ["HubSettings:DeviceOwnership"] = "CorporateDedicated",
+        }, Path.Combine(Folder, "cert.pem"));
 
-    public void Dispose() => Process.Dispose();
+    public void Dispose()
+    {
+        hub?.Dispose();
+        Process.Dispose();
+    }
 }
 
 public class IntelligenceTests(IntelligenceStandIn standIn) : IClassFixture<IntelligenceStandIn>
