@@ -21,8 +21,8 @@
  *   asset             processor firmware system_type time_zone memory disk_free disk_free_percent
  *   system_update     time name version
  *   system_crash      time process stack_trace
- *   service           type=0..3 pid time name image user
- *   resource          time cpu memory disk_io network gpu0 gpu0_usage gpu1 gpu1_usage gpu2 gpu2_usage
+ *   service           type=0..3 pid time (default: now) name image user
+ *   resource          time (default: now) cpu memory disk_io network gpu0 gpu0_usage gpu1 gpu1_usage gpu2 gpu2_usage
  *                     apps=N app<i>_processes app<i>_cpu app<i>_memory app<i>_disk_io app<i>_network app<i>_user app<i>_package app<i>_process
  *   network_adapter   description manufacturer model type driver driver_provider driver_version mac
  *   network           type=0..3 description nic_type mac breadcrumb ssid mode frequency channel rssi signal_quality
@@ -302,7 +302,7 @@ static void dispatch(int kind, Pairs *p)
         break;
     }
     case K_SERVICE: {
-        ServiceEventData r = { num(p, "type"), num(p, "pid"), u64(p, "time"), str(p, "name"), str(p, "image"), str(p, "user") };
+        ServiceEventData r = { num(p, "type"), num(p, "pid"), get(p, "time") ? u64(p, "time") : now_millis(), str(p, "name"), str(p, "image"), str(p, "user") };
         cb(&r);
         break;
     }

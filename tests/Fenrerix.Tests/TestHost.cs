@@ -51,9 +51,6 @@ public static class TestHost
     /// </summary>
     public static IHost ProgramHost(string folder, Dictionary<string, string?> settings, string? trustedCertificate = null)
     {
-        // Each host loads the native library and unloads it when disposed; one handle kept for the
-        // whole run keeps it loaded for the hosts that are still logging through it.
-        NativeLibraryHandle ??= new Fenrerix.MacOS.NativeWrappers.Utils.MacOSNativeLib();
         var createHostBuilder = typeof(Worker).Assembly.GetType("Fenrerix.Program")!
             .GetMethod("CreateHostBuilder", BindingFlags.NonPublic | BindingFlags.Static)!;
         var builder = (IHostBuilder)createHostBuilder.Invoke(null, null)!;
@@ -70,7 +67,12 @@ public static class TestHost
             ["IntelligenceOptions:FastSendFrequencyInSeconds"] = "1",
             ["IntelligenceOptions:RemoteConfigPollIntervalInSeconds"] = "1",
         };
-        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(paths.Concat(settings)));
+        foreach (var setting in settings)
+        {
+            paths[setting.Key] = setting.Value;
+        }
+
+        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(paths));
         if (trustedCertificate != null)
         {
             // The program trusts the stand-in's certificate through SSL_CERT_FILE, which a running test
@@ -82,8 +84,6 @@ public static class TestHost
 
         return builder.Build();
     }
-
-    private static Fenrerix.MacOS.NativeWrappers.Utils.MacOSNativeLib? NativeLibraryHandle;
 
     public static int FreePort()
     {
@@ -113,24 +113,28 @@ public static class TestHost
 }
 
 /// <summary>
-/// A stand-in (stubs/) run as its own process; what it prints is collected line by line.
+/// A stand-in (stubs/) or the program run as its own process; what it prints is collected line by line.
 /// </summary>
 public sealed class StandInProcess : IDisposable
 {
     private readonly Process process;
     private readonly List<string> lines = [];
 
-    public StandInProcess(string project, string arguments)
+    public static StandInProcess StandIn(string project, string arguments) => new(StandInDll(project), arguments);
+
+    public StandInProcess(string dll, string arguments, string? workingDirectory = null, Dictionary<string, string>? environment = null)
     {
-        // The stand-ins are built beside the tests: tests/Fenrerix.Tests/bin/<cfg>/net10.0 -> stubs/<project>/bin/<cfg>/net10.0.
-        var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var root = testOutput.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var output = Path.Combine(root, "stubs", project, "bin", testOutput.Parent.Name, testOutput.Name);
-        var dll = Directory.GetFiles(output, "*.StandIn.dll").Single();
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
+        var start = new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
-        })!;
+            WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory,
+        };
+        foreach (var variable in environment ?? [])
+        {
+            start.Environment[variable.Key] = variable.Value;
+        }
+
+        process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
         process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
         process.BeginOutputReadLine();
@@ -142,6 +146,26 @@ public sealed class StandInProcess : IDisposable
     public Task WaitForLine(string text, int seconds = 30) =>
         TestHost.WaitFor(() => Lines.Any(l => l.Contains(text)), $"'{text}'; it printed:\n{string.Join("\n", Lines.TakeLast(20))}", seconds);
 
+    [System.Runtime.InteropServices.DllImport("libc.so.6")]
+    private static extern int kill(int pid, int signal);
+
+    /// <summary>
+    /// Ctrl-C: sends SIGINT and waits for the process to end; returns its exit code.
+    /// </summary>
+    public int Interrupt()
+    {
+        kill(process.Id, 2);
+        if (!process.WaitForExit(30000))
+        {
+            throw new TimeoutException("The process did not end after Ctrl-C");
+        }
+
+        // Waits for the rest of its output as well.
+        process.WaitForExit();
+
+        return process.ExitCode;
+    }
+
     public void Dispose()
     {
         if (!process.HasExited)
@@ -149,5 +173,14 @@ public sealed class StandInProcess : IDisposable
             process.Kill(true);
             process.WaitForExit();
         }
+    }
+
+    // The stand-ins are built beside the tests: tests/Fenrerix.Tests/bin/<cfg>/net10.0 -> stubs/<project>/bin/<cfg>/net10.0.
+    private static string StandInDll(string project)
+    {
+        var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+        var root = testOutput.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
+        var output = Path.Combine(root, "stubs", project, "bin", testOutput.Parent.Name, testOutput.Name);
+        return Directory.GetFiles(output, "*.StandIn.dll").Single();
     }
 }
