@@ -96,7 +96,7 @@ app.MapPost("/api/v2/protocol/event/a/employee_experience", async (HttpRequest r
     return Results.StatusCode(201);
 });
 
-Console.WriteLine($"Intelligence stand-in listening on https://{host}; certificate: {certPath}");
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"Intelligence stand-in listening on https://{host}; certificate: {certPath}"));
 app.Run();
 
 X509Certificate2 MakeCertificate()

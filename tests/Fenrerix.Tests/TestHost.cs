@@ -77,9 +77,13 @@ public static class TestHost
         {
             // The program trusts the stand-in's certificate through SSL_CERT_FILE, which a running test
             // process can no longer set; its HTTP clients trust that one certificate instead.
-            var thumbprint = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPem(File.ReadAllText(trustedCertificate)).Thumbprint;
+            // The certificate is read at each check, so a restarted stand-in's new one is trusted too.
             builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() =>
-                new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint == thumbprint })));
+                new HttpClientHandler
+                {
+                    ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint ==
+                        System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPem(File.ReadAllText(trustedCertificate)).Thumbprint,
+                })));
         }
 
         return builder.Build();
