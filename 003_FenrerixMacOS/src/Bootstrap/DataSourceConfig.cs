@@ -40,7 +40,6 @@ public static class DataSourceConfig
 
     private static void AddNativeEventsDataSource<TEvent>(IServiceCollection services, string kind,
         Action<INativeEventHooks, EventHandler<TEvent>> addHandler, Action<INativeEventHooks, EventHandler<TEvent>> removeHandler)
-        where TEvent : Fenrerix.Common.Targets.IIntelligenceEvent
     {
         services.AddSingleton<IDataSource>(provider => ActivatorUtilities.CreateInstance<NativeEventsDataSource<TEvent>>(provider,
             $"vellatro_macos_{kind}_events", $"macos_{kind}", addHandler, removeHandler));

@@ -7,21 +7,19 @@ using Microsoft.Extensions.Logging;
 namespace Fenrerix.MacOS.DataSource;
 
 /// <summary>
-/// Forwards one kind of native event (app unresponsive, asset, network adapter, network, service,
-/// system update, system crash) to the router under its log name, but only while collection is
-/// enabled when the event arrives. The kinds differ only in event type, hook pair and log name.
+/// Forwards one kind of native event to the router under its log name, but only while collection is
+/// enabled when the event arrives. As it is, it serves the kinds that differ only in event type, hook
+/// pair and log name (app unresponsive, asset, network adapter, network, service, system update,
+/// system crash); processes and resource use route their events their own way.
 /// </summary>
-public class NativeEventsDataSource<TEvent> : IDataSource where TEvent : IIntelligenceEvent
+public class NativeEventsDataSource<TEvent> : IDataSource
 {
-    private const string ActionName = "snapshot";
-
     private readonly string _logName;
     private readonly Action<INativeEventHooks, EventHandler<TEvent>> _addHandler;
     private readonly Action<INativeEventHooks, EventHandler<TEvent>> _removeHandler;
     private readonly INativeEventHooks _nativeEventHooks;
     private readonly EventHandler<TEvent> _eventHandler;
     private readonly IEventRouter _eventRouter;
-    private readonly ILogger<IDataSource> _logger;
 
     public NativeEventsDataSource(string name, string logName, Action<INativeEventHooks, EventHandler<TEvent>> addHandler,
         Action<INativeEventHooks, EventHandler<TEvent>> removeHandler, IFenrerixConfigProvider fenrerixConfigProvider,
@@ -33,7 +31,7 @@ public class NativeEventsDataSource<TEvent> : IDataSource where TEvent : IIntell
         _removeHandler = removeHandler;
         _nativeEventHooks = nativeEventHooks;
         _eventRouter = eventRouter;
-        _logger = logger;
+        Logger = logger;
 
         // Kept in a field so StopAsync removes the same delegate that StartAsync added.
         _eventHandler = (_, nativeEvent) =>
@@ -48,6 +46,8 @@ public class NativeEventsDataSource<TEvent> : IDataSource where TEvent : IIntell
     public string SourceName => "inProcSymbol";
 
     public string Name { get; }
+
+    protected ILogger<IDataSource> Logger { get; }
 
     public Task ReloadAsync(CancellationToken cancellationToken)
     {
@@ -66,23 +66,28 @@ public class NativeEventsDataSource<TEvent> : IDataSource where TEvent : IIntell
         return Task.CompletedTask;
     }
 
+    protected virtual void ProcessEvent(TEvent nativeEvent)
+    {
+        Logger.LogInformation("New {logName} event: {nativeEvent}", _logName, nativeEvent);
+        Route(_logName, "snapshot", (IIntelligenceEvent)nativeEvent!);
+    }
+
     /// <summary>
     /// Routing exceptions are logged and swallowed so they never reach the native hook's caller.
     /// </summary>
-    private void ProcessEvent(TEvent nativeEvent)
+    protected void Route(string logName, string action, IIntelligenceEvent record)
     {
-        _logger.LogInformation("New {logName} event: {nativeEvent}", _logName, nativeEvent);
         try
         {
-            if (!_eventRouter.TryRouteToForwarder(_logName, ActionName, nativeEvent))
+            if (!_eventRouter.TryRouteToForwarder(logName, action, record))
             {
-                _logger.LogInformation("Failed to route log {logName} to forwarder.", _logName);
+                Logger.LogInformation("Failed to route log {logName} to forwarder.", logName);
             }
         }
         catch (Exception e)
         {
-            _logger.LogError("Error processing {logName} event", _logName);
-            _logger.LogDebug(e, "Error Message: ");
+            Logger.LogError("Error processing {logName} event", logName);
+            Logger.LogDebug(e, "Error Message: ");
         }
     }
 }

@@ -10,71 +10,24 @@ namespace Fenrerix.MacOS.DataSource;
 /// Forwards each resource-use sample as the device record and one record per app, while collection
 /// is enabled.
 /// </summary>
-public class ResourceConsumerEventsDataSource : IDataSource
+public class ResourceConsumerEventsDataSource : NativeEventsDataSource<ResourceConsumerEvent>
 {
     private const string LogName = "macos_resource_consumption";
-    private const string ActionName = "snapshot";
-
-    private readonly INativeEventHooks _nativeEventHooks;
-    private readonly EventHandler<ResourceConsumerEvent> _resourceConsumerEventHandler;
-    private readonly IEventRouter _eventRouter;
-    private readonly ILogger<IDataSource> _logger;
 
     public ResourceConsumerEventsDataSource(IFenrerixConfigProvider fenrerixConfigProvider, INativeEventHooks nativeEventHooks,
         IEventRouter eventRouter, ILogger<IDataSource> logger)
+        : base("vellatro_macos_resource_consumer_events", LogName, (hooks, handler) => hooks.AddResourceConsumerEventHandler(handler),
+            (hooks, handler) => hooks.RemoveResourceConsumerEventHandler(handler), fenrerixConfigProvider, nativeEventHooks, eventRouter, logger)
     {
-        _nativeEventHooks = nativeEventHooks;
-        _eventRouter = eventRouter;
-        _logger = logger;
+    }
 
-        _resourceConsumerEventHandler = (_, resourceConsumerEvent) =>
+    protected override void ProcessEvent(ResourceConsumerEvent resourceConsumerEvent)
+    {
+        Logger.LogInformation("New resource consumer event: {resourceConsumerEvent}", resourceConsumerEvent);
+        Route(LogName, "snapshot", resourceConsumerEvent.DeviceConsumerEvent);
+        foreach (var appConsumerEvent in resourceConsumerEvent.AppConsumerEvents)
         {
-            if (fenrerixConfigProvider.FenrerixEnabled)
-            {
-                ProcessEventAsync(resourceConsumerEvent);
-            }
-        };
-    }
-
-    public string SourceName => "inProcSymbol";
-
-    public string Name => "vellatro_macos_resource_consumer_events";
-
-    public Task ReloadAsync(CancellationToken cancellationToken)
-    {
-        return Task.CompletedTask;
-    }
-
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        _nativeEventHooks.AddResourceConsumerEventHandler(_resourceConsumerEventHandler);
-        return Task.CompletedTask;
-    }
-
-    public Task StopAsync(CancellationToken cancellationToken)
-    {
-        _nativeEventHooks.RemoveResourceConsumerEventHandler(_resourceConsumerEventHandler);
-        return Task.CompletedTask;
-    }
-
-    private void ProcessEventAsync(ResourceConsumerEvent resourceConsumerEvent)
-    {
-        _logger.LogInformation("New resource consumer event: {resourceConsumerEvent}", resourceConsumerEvent);
-        try
-        {
-            IEnumerable<IIntelligenceEvent> records = [resourceConsumerEvent.DeviceConsumerEvent, .. resourceConsumerEvent.AppConsumerEvents];
-            foreach (var record in records)
-            {
-                if (!_eventRouter.TryRouteToForwarder(LogName, ActionName, record))
-                {
-                    _logger.LogInformation("Failed to route log {logName} to forwarder.", LogName);
-                }
-            }
-        }
-        catch (Exception e)
-        {
-            _logger.LogError("Error processing Resource Consumer Event");
-            _logger.LogDebug(e, "Error Message: ");
+            Route(LogName, "snapshot", appConsumerEvent);
         }
     }
 }
