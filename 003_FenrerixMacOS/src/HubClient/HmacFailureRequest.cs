@@ -1,10 +1,8 @@
-using System.Text;
-
 namespace Fenrerix.MacOS.HubClient
 {
     /// <summary>
     /// Asks the hub to send its settings again after the UEM service rejected their HMAC. Framed like
-    /// WFSetUpMessageResponse: an 8-byte length, a 4-byte message code, then the (empty) payload.
+    /// WFSetUpMessageResponse: an 8-byte length, a 4-byte message code, then the payload, empty here.
     /// </summary>
     public class HmacFailureRequest
     {
@@ -12,12 +10,7 @@ namespace Fenrerix.MacOS.HubClient
 
         public byte[] ToByteArray()
         {
-            byte[] requestBytes = Encoding.UTF8.GetBytes(string.Empty);
-            byte[] payload = new byte[12 + requestBytes.Length];
-            Buffer.BlockCopy(BitConverter.GetBytes(requestBytes.Length + 4L), 0, payload, 0, 8);
-            Buffer.BlockCopy(BitConverter.GetBytes(MessageType), 0, payload, 8, 4);
-            Buffer.BlockCopy(requestBytes, 0, payload, 12, requestBytes.Length);
-            return payload;
+            return [.. BitConverter.GetBytes(4L), .. BitConverter.GetBytes(MessageType)];
         }
     }
 }

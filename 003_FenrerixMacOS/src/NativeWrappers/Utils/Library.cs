@@ -7,7 +7,6 @@ namespace Fenrerix.Core.Service.Interface.Native.Utils;
 /// </summary>
 public static class Library
 {
-    public const int RTLD_LAZY = 0x1;
     public const int RTLD_NOW = 0x2;
 
     /// <summary>
