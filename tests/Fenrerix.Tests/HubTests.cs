@@ -82,6 +82,33 @@ public class HubTests
     }
 
     [Fact]
+    public async Task TheTransportConnectsOnceTheHubListensAndDropsAConnectionLeftInsideAFrame()
+    {
+        var folder = TestHost.TempFolder();
+        using var agent = TestHost.ProgramHost(folder, new());
+        var transport = agent.Services.GetRequiredService<IHubTransport>();
+        using var hub = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        // The socket file exists, but connects are refused until the hub listens.
+        hub.Bind(new UnixDomainSocketEndPoint(Option<UdsCommunicationSettings>(agent).SocketPath));
+        using var cancel = new CancellationTokenSource();
+        var cutShort = transport.ReceiveAsync(cancel.Token);
+        await Task.Delay(500);
+        hub.Listen();
+
+        using var first = await hub.AcceptAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var frame = new WFSetUpMessageResponse(new HubSettings { HMAC = "good" }).ToByteArray();
+        await first.SendAsync(frame[..20]);
+        await Task.Delay(300);
+        cancel.Cancel();
+        Assert.False((await cutShort).result);
+
+        var next = transport.ReceiveAsync(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+        using var second = await hub.AcceptAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await second.SendAsync(frame);
+        Assert.Contains("good", (await next).payload);
+    }
+
+    [Fact]
     public async Task ARejectedHmacMakesTheHubSendItsNewSettings()
     {
         using var standIns = new IntelligenceStandIn();

@@ -127,6 +127,12 @@ public sealed class NativeLayerTests : IDisposable
         Enabled = false;
         await Feed(asset, "process type=started pid=1 user=bob path=/bin/ls");
         Assert.Empty(await Queued());
+
+        // Disposed hooks stay unregistered when collection is switched on again.
+        agent.Services.GetRequiredService<NativeEventHooks>().Dispose();
+        Enabled = true;
+        await Feed(asset);
+        Assert.Contains(Skipped, s => s.Contains("No callback registered for asset"));
     }
 
     [Fact]

@@ -186,6 +186,13 @@ namespace Fenrerix.MacOS.HubClient
         /// <param name="disposing">Indicates if we are disposing the managed resources.</param>
         protected virtual void Dispose(bool disposing)
         {
+            // From the finalizer the transport and token source may be in use elsewhere or already
+            // finalized, so only Dispose releases them.
+            if (!disposing)
+            {
+                return;
+            }
+
             // Stop runs first so the listen loop is cancelled before the transport and token
             // source it uses are disposed.
             Stop();

@@ -136,6 +136,8 @@ namespace Fenrerix.MacOS.HubClient
             {
                 logger.LogError("Error while reading messages from socket.");
                 logger.LogDebug(ex, "Error Message: ");
+                // A receive may throw partway through a frame, so the connection is closed here too.
+                CloseConnection();
             }
 
             return (false, 0, string.Empty);
@@ -187,13 +189,16 @@ namespace Fenrerix.MacOS.HubClient
                     return true;
                 }
 
-                udsSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                 // Up to MaxRetryNumber attempts are made. A value of zero or less makes no attempt
                 // and returns false.
                 var remainingRetries = settings.MaxRetryNumber;
 
                 while (!cancellationToken.IsCancellationRequested && remainingRetries > 0)
                 {
+                    // A socket cannot connect again after a failed connect on Unix, so each attempt
+                    // takes a new one, and the previous one is released.
+                    udsSocket?.Dispose();
+                    udsSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                     if (await TryConnect(remainingRetries))
                     {
                         return true;
@@ -292,7 +297,8 @@ namespace Fenrerix.MacOS.HubClient
                 remainingBytesToRead -= result;
             }
 
-            return (true, readStream.ToArray());
+            // Cancellation ends the loop early; a frame read only in part is a failure.
+            return (remainingBytesToRead == 0, readStream.ToArray());
         }
 
         private async Task<(bool result, string message)> SocketReadStringAsync(long size, CancellationToken cancellationToken)

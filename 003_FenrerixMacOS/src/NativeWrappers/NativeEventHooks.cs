@@ -22,6 +22,8 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     /// captured instance, so the set removed matches the set added.
     /// </summary>
     private readonly MixedModeOptions _mixedModeOptions;
+    private readonly IFenrerixConfigProvider _fenrerixConfigProvider;
+    private readonly EventHandler<bool> _fenrerixStatusChangedHandler;
     
 #region Delegates
     /// <summary>
@@ -217,12 +219,8 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
         _nativeCacheOptions = cacheOptions.Value;
         _mixedModeOptions = mixedModeOptions.Value;
 
-        // Through this lambda the provider's event holds a reference to this instance, so the
-        // instance stays reachable as long as the provider does.
-        fenrerixConfigProvider.FenrerixStatusChanged += (_, enabled) => HandleFenrerixStatusChange(enabled);
-
-        // All hooks are created before the RegisterCallbacks call below, so the native side is
-        // never handed a function pointer for an unassigned field.
+        // All hooks are created before the status subscription and the RegisterCallbacks call
+        // below, so the native side is never handed a function pointer for an unassigned field.
         this._processEventsHook = new ProcessEventsCallback(HandleProcessEvent);
         this._appChangeEventsHook = new AppChangeEventsCallback(HandleAppChangeEvent);
         this._appCrashEventsHook = new AppCrashEventsCallback(HandleAppCrashEvent);
@@ -238,6 +236,11 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
         this._userEventsHook = new UserEventsCallback(HandleUserEvent);
         this._devicePerfEventsHook = new DevicePerfEventsCallback(HandleDevicePerfEvent);
 
+        // Through this lambda the provider's event holds a reference to this instance, so the
+        // instance stays reachable as long as the provider does, until Dispose removes it.
+        _fenrerixConfigProvider = fenrerixConfigProvider;
+        _fenrerixStatusChangedHandler = (_, enabled) => HandleFenrerixStatusChange(enabled);
+        fenrerixConfigProvider.FenrerixStatusChanged += _fenrerixStatusChangedHandler;
 
         // Register callbacks if fenrerix is enabled
         if (fenrerixConfigProvider.FenrerixEnabled)
@@ -463,10 +466,12 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
   
   /// <summary>
   /// Unregisters regardless of disposing. The native registrations must be released on both the
-  /// Dispose path and the finalizer path.
+  /// Dispose path and the finalizer path. The status subscription goes first, so a later enable
+  /// cannot register this instance again.
   /// </summary>
   protected virtual void Dispose(bool disposing)
   {
+      _fenrerixConfigProvider.FenrerixStatusChanged -= _fenrerixStatusChangedHandler;
       this.UnRegisterCallbacks();
   }
 

@@ -98,7 +98,7 @@ namespace Fenrerix.MacOS.NativeWrappers
             return "{\"EventType\" : \"resource_consumption\", " +
                    "\"EventName\" : \"resource_consumer_composite\", " +
                    "\"DeviceConsumerEvent\" : \"" + DeviceConsumerEvent + "\", " +
-                   $"\"AppConsumerEventsCount\" : \"{AppConsumerEvents.Count}\" " +
+                   $"\"AppConsumerEventsCount\" : \"{AppConsumerEvents.Count}\", " +
                    "\"AppConsumerEvents\" : \"" + appList +  "\" }";
         }
     }    

@@ -55,10 +55,6 @@ namespace Fenrerix.MacOS.Utils
             return GetAttribute<AssemblyFileVersionAttribute>(attribute => attribute.Version);
         }
 
-        /// <summary>
-        /// InformationalVersion is filled from the file version attribute, so both keys always hold
-        /// the same value.
-        /// </summary>
         public string GetFormattedVersionInfo()
         {
             return JsonConvert.SerializeObject(new Dictionary<string, string>
@@ -67,7 +63,7 @@ namespace Fenrerix.MacOS.Utils
                 { "Configuration", GetAttribute<AssemblyConfigurationAttribute>(attribute => attribute.Configuration) },
                 { "AssemblyVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString() },
                 { "FileVersion", GetAttribute<AssemblyFileVersionAttribute>(attribute => attribute.Version) },
-                { "InformationalVersion", GetAttribute<AssemblyFileVersionAttribute>(attribute => attribute.Version) },
+                { "InformationalVersion", GetAttribute<AssemblyInformationalVersionAttribute>(attribute => attribute.InformationalVersion) },
             }, Formatting.Indented);
         }
 
