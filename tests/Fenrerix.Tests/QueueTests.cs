@@ -17,10 +17,11 @@ public class QueueTests
 {
     private readonly TargetQueue queue;
     private readonly EventRouter router;
+    private readonly string storeFolder = TestHost.TempFolder();
 
     public QueueTests()
     {
-        var store = new SqliteDataStore(Options.Create(new DataStoreOptions { Path = TestHost.TempFolder() }), NullLogger<SqliteDataStore>.Instance);
+        var store = new SqliteDataStore(Options.Create(new DataStoreOptions { Path = storeFolder }), NullLogger<SqliteDataStore>.Instance);
         var processor = new DefaultEventProcessor(store, NullLogger<DefaultEventProcessor>.Instance);
         var formatter = new IntelligenceFormatter(TestHost.Decorator(), NullLogger<IntelligenceFormatter>.Instance);
         queue = new TargetQueue(store, processor, formatter, Options.Create(new ForwarderOptions { BatchSize = 2 }), NullLogger<TargetQueue>.Instance);
@@ -76,6 +77,14 @@ public class QueueTests
         var events = await Dequeue();
         Assert.Equal(["Application Start", "Application Exit"], events.Select(Name));
         Assert.Equal(3000, events[1].Attribute["up_time_millis"].FieldLong);
+    }
+
+    [Fact]
+    public void ARecordTheStoreFailsToKeepIsNotRouted()
+    {
+        File.WriteAllText(Path.Combine(storeFolder, "target_queue.db"), "not a database");
+        var e = new ProcessEvent { EventType = ProcessEventsDefs.PE_PROCESS_STARTED, Timestamp = 1000, UserName = "bob", Pid = 42, Path = "/bin/ls" };
+        Assert.False(router.TryRouteToForwarder(e.GetLogName(), "added", e));
     }
 
     [Fact]

@@ -34,10 +34,10 @@ public sealed class NativeLogger : ILogEventSink
 
    private void LogToNative(LogEvent logEvent, string message)
    {
-      // SourceContext becomes the native subsystem and is empty when the event has none; the
-      // category is always empty.
+      // SourceContext becomes the native subsystem, as plain text without quotes, and is empty
+      // when the event has none; the category is always empty.
       var sourceContext = logEvent.Properties.TryGetValue("SourceContext", out var sourceContextValue)
-         ? sourceContextValue.ToString()
+         ? sourceContextValue.ToString("l", null)
          : string.Empty;
       _nativeLog(
          (uint)logEvent.Level, // Convert LogEventLevel enum to uint

@@ -26,8 +26,16 @@ public class EventRouter : IEventRouter
             data["trigger_time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
         }
 
-        _targetQueue.Enqueue(logName, action, data);
-        // Always returns true. Whether enqueueing succeeds is not reported.
+        // The enqueue is awaited, so a record the queue fails to store is reported as not routed.
+        try
+        {
+            _targetQueue.Enqueue(logName, action, data).GetAwaiter().GetResult();
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+
         return true;
     }
 }

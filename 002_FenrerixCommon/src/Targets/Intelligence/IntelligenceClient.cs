@@ -169,18 +169,18 @@ public class IntelligenceClient : IEventProxy, IFenrerixRemoteConfigProvider
 
     public async Task<FenrerixRemoteConfig?> GetConfig()
     {
-        // Unlike SendEvent, this check runs before the semaphore is taken. It can therefore race
-        // with a concurrent send on jwtAuthToken and deploymentUri.
-        if (!await this.CheckOrRenewIntelligenceAuthToken())
-        {
-            return null;
-        }
-
         await this.semaphoreSlim.WaitAsync();
 
         try
         {
             this.urlFallbackMonitor.StartConnectionAttempt("GetConfig");
+            // As in SendEvent, the check runs under the semaphore, so a concurrent send cannot
+            // renew jwtAuthToken and deploymentUri at the same time.
+            if (!await this.CheckOrRenewIntelligenceAuthToken())
+            {
+                return null;
+            }
+
             var deployment = await this.GetIntelligenceDeployment(deploymentUri!);
 
             var accessToken = await this.CheckOrRenewIntelligenceAccessToken(deployment!);
@@ -304,14 +304,15 @@ public class IntelligenceClient : IEventProxy, IFenrerixRemoteConfigProvider
             }
 
             var handler = new JwtSecurityTokenHandler();
-            // jwtAuthToken is replaced before the claim checks. A token missing a claim stays
-            // cached, and until it expires later calls return true without re-checking the claims.
+            // jwtAuthToken is replaced before the claim checks. A token missing a claim is dropped
+            // again, so the next call asks for a new one.
             jwtAuthToken = handler.ReadToken(intelligenceAuthToken.Token) as JwtSecurityToken;
 
             var packageId = jwtAuthToken!.Claims.FirstOrDefault(claim => claim.Type == "package_id")?.Value;
             if (string.IsNullOrEmpty(packageId))
             {
                 this.logger.LogError("Package id missing from the JWT claims");
+                jwtAuthToken = null;
                 return false;
             }
 
@@ -321,6 +322,7 @@ public class IntelligenceClient : IEventProxy, IFenrerixRemoteConfigProvider
             if (string.IsNullOrEmpty(deploymentId))
             {
                 this.logger.LogError("Intelligence deployment not specified in the JWT claims. Please check if Intelligence installed/enabled.");
+                jwtAuthToken = null;
                 return false;
             }
 

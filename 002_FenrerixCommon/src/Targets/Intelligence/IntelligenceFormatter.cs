@@ -130,7 +130,7 @@ public class IntelligenceFormatter : ITargetFormatter
             }
 
             // Keys are lowercased, so every name compared below must be lowercase.
-            var fieldName = field.Key.ToLower(CultureInfo.CurrentCulture);
+            var fieldName = field.Key.ToLower(CultureInfo.InvariantCulture);
 
             // event_type and entity_operation become Event fields, not attributes. Both set
             // EntityExt, so whichever is enumerated later wins.
