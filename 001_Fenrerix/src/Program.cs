@@ -36,20 +36,20 @@ namespace Fenrerix
 
             Console.CancelKeyPress += async (_, eventArgs) =>
             {
-                // Guards against a second Ctrl-C after the host has already been disposed and
-                // cleared.
-                if (host != null)
+                // Cancelling the event keeps the process alive so the host can stop its
+                // modules before the main loop exits.
+                eventArgs.Cancel = true;
+                // The host is taken and cleared at once, so a second Ctrl-C, during the stop or
+                // after it, finds none and leaves the stop to the first.
+                var stoppingHost = Interlocked.Exchange(ref host, null);
+                if (stoppingHost != null)
                 {
                     Console.WriteLine("CTR-C detected...");
-                    // Cancelling the event keeps the process alive so the host can stop its
-                    // modules before the main loop exits.
-                    eventArgs.Cancel = true;
-                    await host.StopAsync();
+                    await stoppingHost.StopAsync();
                     // Exiting the main loop only after StopAsync completes lets modules shut down
                     // before Main returns.
-                    host.Services.GetService<INativeMainLoopApi>()?.ExitMainLoop();
-                    host.Dispose();
-                    host = null;
+                    stoppingHost.Services.GetService<INativeMainLoopApi>()?.ExitMainLoop();
+                    stoppingHost.Dispose();
                 }
             };
             // Blocks the main thread in the native loop; Main returns, and the process ends, once
