@@ -28,12 +28,10 @@ public class QueueTests
         router = new EventRouter(queue, NullLogger<EventRouter>.Instance);
     }
 
-    private async Task Route(ProcessEventsDefs type, long time, string user = "bob", int pid = 42)
+    private void Route(ProcessEventsDefs type, long time, string user = "bob", int pid = 42)
     {
         var e = new ProcessEvent { EventType = type, Timestamp = time, UserName = user, Pid = pid, Path = "/Applications/Foo.app/Contents/MacOS/Foo" };
-        router.TryRouteToForwarder(e.GetLogName(), "added", e);
-        // A record the processor drops; once it is through, every record routed before it is too.
-        await queue.Enqueue("barrier", "ignored", new() { ["event_name"] = "x", ["event_type"] = "x" });
+        Assert.True(router.TryRouteToForwarder(e.GetLogName(), "added", e));
     }
 
     private async Task<List<Event>> Dequeue() => Events.Parser.ParseFrom(await queue.BeginDequeue()).Event.ToList();
@@ -43,8 +41,8 @@ public class QueueTests
     [Fact]
     public async Task StartThenExitQueuesTheExitWithUpTime()
     {
-        await Route(ProcessEventsDefs.PE_PROCESS_STARTED, 1000);
-        await Route(ProcessEventsDefs.PE_PROCESS_ENDED, 8000);
+        Route(ProcessEventsDefs.PE_PROCESS_STARTED, 1000);
+        Route(ProcessEventsDefs.PE_PROCESS_ENDED, 8000);
 
         var events = await Dequeue();
         Assert.Equal(["Application Start", "Application Exit"], events.Select(Name));
@@ -55,9 +53,9 @@ public class QueueTests
     [Fact]
     public async Task ForegroundThenBackgroundQueuesOneForegroundWithDuration()
     {
-        await Route(ProcessEventsDefs.PE_PROCESS_ACTIVATED, 1000);
+        Route(ProcessEventsDefs.PE_PROCESS_ACTIVATED, 1000);
         Assert.Equal(0, await queue.GetQueueSize());
-        await Route(ProcessEventsDefs.PE_PROCESS_DEACTIVATED, 3500);
+        Route(ProcessEventsDefs.PE_PROCESS_DEACTIVATED, 3500);
 
         var e = Assert.Single(await Dequeue());
         Assert.Equal("Application Foreground", Name(e));
@@ -67,12 +65,12 @@ public class QueueTests
     [Fact]
     public async Task ExitWithoutStartIsNotQueuedAndKeysWithQuotesStayOneValue()
     {
-        await Route(ProcessEventsDefs.PE_PROCESS_ENDED, 8000);
+        Route(ProcessEventsDefs.PE_PROCESS_ENDED, 8000);
         Assert.Equal(0, await queue.GetQueueSize());
 
-        await Route(ProcessEventsDefs.PE_PROCESS_STARTED, 1000, user: "o\"brien");
-        await Route(ProcessEventsDefs.PE_PROCESS_ENDED, 2000, user: "o");
-        await Route(ProcessEventsDefs.PE_PROCESS_ENDED, 4000, user: "o\"brien");
+        Route(ProcessEventsDefs.PE_PROCESS_STARTED, 1000, user: "o\"brien");
+        Route(ProcessEventsDefs.PE_PROCESS_ENDED, 2000, user: "o");
+        Route(ProcessEventsDefs.PE_PROCESS_ENDED, 4000, user: "o\"brien");
 
         var events = await Dequeue();
         Assert.Equal(["Application Start", "Application Exit"], events.Select(Name));

@@ -195,8 +195,8 @@ namespace Fenrerix.MacOS.HubClient
 
                 while (!cancellationToken.IsCancellationRequested && remainingRetries > 0)
                 {
-                    // A socket cannot connect again after a failed connect on Unix, so each attempt
-                    // takes a new one, and the previous one is released.
+                    // A socket's state is unspecified after a failed connect on Unix, so each
+                    // attempt takes a new one, and the previous one is released.
                     udsSocket?.Dispose();
                     udsSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                     if (await TryConnect(remainingRetries))
