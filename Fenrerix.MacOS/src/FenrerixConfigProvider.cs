@@ -73,12 +73,12 @@ public class FenrerixConfigProvider : IFenrerixConfigProvider, IFenrerixModule
     {
         get
         {
-            bool _enabled = false;
+            bool enabled = false;
             lock (lockObject)
             {
-                _enabled = this._fenrerixEnabled;
+                enabled = this._fenrerixEnabled;
             }
-            return _enabled;
+            return enabled;
         }
         set
         {

@@ -21,7 +21,7 @@ namespace Fenrerix
     [ExcludeFromCodeCoverage]
     internal class Program
     {
-        private static void Main(string[] e)
+        private static void Main(string[] args)
         {
 
             var host = CreateHostBuilder().Build();

@@ -17,7 +17,7 @@ class Program
     // Initialization code. Don't use any Avalonia, third-party APIs or any
     // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
     // yet and stuff might break.
-    public static void Main(string[] a)
+    public static void Main(string[] args)
     {
         try
         {
@@ -40,7 +40,7 @@ class Program
             // StartWithClassicDesktopLifetime runs the main loop and returns only when the app
             // shuts down.
             BuildAvaloniaApp()
-                .StartWithClassicDesktopLifetime(a);
+                .StartWithClassicDesktopLifetime(args);
         }
         catch (Exception ex)
         {

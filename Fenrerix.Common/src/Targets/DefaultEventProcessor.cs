@@ -244,10 +244,10 @@ public class DefaultEventProcessor : IEventProcessor
         if (!string.IsNullOrEmpty(value))
         {
             // Deserialize the event and add the create_time attribute.
-            var createTime = JsonConvert.DeserializeObject<Dictionary<string, string>>(value);
+            var startEvent = JsonConvert.DeserializeObject<Dictionary<string, string>>(value);
             // The create_time is copied so the completed foreground event can carry it. If no
             // start event is stored, the field is left absent.
-            eventData["create_time"] = createTime["create_time"];
+            eventData["create_time"] = startEvent["create_time"];
         }
 
         // Now add the foreground event to the event mapping database.

@@ -52,7 +52,7 @@ public class EventDecorator : IEventDecorator
     private const string PhysicalMemoryBytesKey = "physical_memory_bytes";
 
     private readonly EventDecorationAttributes _decorationAttributes;
-    private readonly int _maxStackTrackLen = 1000;
+    private readonly int _maxStackTraceLen = 1000;
     private IHubClient _hubClient;
 
     public EventDecorator(IEventDecorationAttributesGetter eventDecorationAttributesGetter, IHubClient hubClient)
@@ -99,10 +99,10 @@ public class EventDecorator : IEventDecorator
 
         // Trim the stack trace size if "event_name" is "System Crash" and it's too long.
         if (attributes.TryGetValue(EventNameAttribute, out var name) && name == SystemCrash &&
-            attributes.TryGetValue(StackTraceAttribute, out var stackTrace) && stackTrace.Length > _maxStackTrackLen)
+            attributes.TryGetValue(StackTraceAttribute, out var stackTrace) && stackTrace.Length > _maxStackTraceLen)
         {
             // This keeps the first 1000 characters and applies only to "System Crash" events.
-            attributes[StackTraceAttribute] = stackTrace.Substring(0, _maxStackTrackLen);
+            attributes[StackTraceAttribute] = stackTrace.Substring(0, _maxStackTraceLen);
         }
 
         DecorateUserAttribute(attributes);

@@ -40,7 +40,7 @@ public class AppCrashEventsDataSource : IDataSource, IFenrerixModule
             // Checked per event, so switching monitoring on or off needs no restart.
             if (_fenrerixConfigProvider.FenrerixEnabled)
             {
-                ProcessEventAsync(appCrashEvent);
+                ProcessEvent(appCrashEvent);
             }
         });
     }
@@ -71,7 +71,7 @@ public class AppCrashEventsDataSource : IDataSource, IFenrerixModule
     /// Runs synchronously on the raising thread; routing exceptions are logged and swallowed so
     /// none reach the native hook.
     /// </summary>
-    private void ProcessEventAsync(AppCrashEvent appCrashEvent)
+    private void ProcessEvent(AppCrashEvent appCrashEvent)
     {
         if (!ShouldProcessEvent(appCrashEvent))
         {

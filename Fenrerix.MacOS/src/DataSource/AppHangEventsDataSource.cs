@@ -38,7 +38,7 @@ public class AppHangEventsDataSource : IDataSource, IFenrerixModule
             // Read for each event, so toggling monitoring applies at once without a restart.
             if (_fenrerixConfigProvider.FenrerixEnabled)
             {
-                ProcessEventAsync(appHangEvent);
+                ProcessEvent(appHangEvent);
             }
         });
     }
@@ -72,7 +72,7 @@ public class AppHangEventsDataSource : IDataSource, IFenrerixModule
     /// Runs synchronously on the raising thread; routing exceptions are logged and swallowed so
     /// none reach the native hook.
     /// </summary>
-    private void ProcessEventAsync(AppHangEvent appHangEvent)
+    private void ProcessEvent(AppHangEvent appHangEvent)
     {
         if (!ShouldProcessEvent(appHangEvent))
         {

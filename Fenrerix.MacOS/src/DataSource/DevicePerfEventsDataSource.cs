@@ -41,9 +41,8 @@ namespace Fenrerix.MacOS.DataSource
                 // Checked per event, so toggling the setting takes effect without restarting.
                 if (FenrerixConfigProvider.FenrerixEnabled)
                 {
-                    // Runs synchronously on the native hook's thread despite the name; a slow
-                    // router delays the callback.
-                    ProcessEventAsync(devicePerfEvent);
+                    // Runs synchronously on the native hook's thread; a slow router delays the callback.
+                    ProcessEvent(devicePerfEvent);
                 }
             };
         }
@@ -73,7 +72,7 @@ namespace Fenrerix.MacOS.DataSource
             return Task.CompletedTask;
         }
 
-        private void ProcessEventAsync(DevicePerfEvent devicePerfEvent)
+        private void ProcessEvent(DevicePerfEvent devicePerfEvent)
         {
             if (!ShouldProcessEvent(devicePerfEvent))
             {

@@ -46,7 +46,7 @@ namespace Fenrerix.MacOS.DataSource
             IFenrerixConfigProvider fenrerixConfigProvider,
             INativeMainLoopApi nativeMainLoopApi,
             INativeEventHooks nativeEventHooks,
-            IDeviceEventsTimeLog dataSourceInterface,
+            IDeviceEventsTimeLog deviceEventsTimeLog,
             IEventRouter eventRouter,
             IOptions<NativeCacheOptions> cacheOptions,
             IVersionUtils versionUtils,
@@ -57,7 +57,7 @@ namespace Fenrerix.MacOS.DataSource
             // Set the dependencies
             _nativeMainLoopApi = nativeMainLoopApi;
             _nativeEventHooks = nativeEventHooks;
-            _deviceEventsTimeLog = dataSourceInterface;
+            _deviceEventsTimeLog = deviceEventsTimeLog;
             _eventRouter = eventRouter;
             _cacheOptions = cacheOptions.Value;
 
@@ -74,7 +74,7 @@ namespace Fenrerix.MacOS.DataSource
             {
                 if (FenrerixConfigProvider.FenrerixEnabled)
                 {
-                    await UserEventReceviedAsync(userEvent);
+                    await UserEventReceivedAsync(userEvent);
                 }
             };
 
@@ -82,7 +82,7 @@ namespace Fenrerix.MacOS.DataSource
             {
                 if (FenrerixConfigProvider.FenrerixEnabled)
                 {
-                    await ProcessEventReceviedAsync(processEvent);
+                    await ProcessEventReceivedAsync(processEvent);
                 }
             };
         }
@@ -137,7 +137,7 @@ namespace Fenrerix.MacOS.DataSource
             return Task.CompletedTask;
         }
         
-        private Task UserEventReceviedAsync(UserEvent e)
+        private Task UserEventReceivedAsync(UserEvent e)
         {
             if (!ShouldProcessEvent(e))
             {
@@ -242,7 +242,7 @@ namespace Fenrerix.MacOS.DataSource
             return result;
         }
         
-        private async Task ProcessEventReceviedAsync(ProcessEvent e)
+        private async Task ProcessEventReceivedAsync(ProcessEvent e)
         {
             // Matches any path containing the engine name, and remembers its pid so only that
             // process ending turns the screen saver off.
@@ -260,7 +260,7 @@ namespace Fenrerix.MacOS.DataSource
                 userEvent.Uid = e.Uid;
                 userEvent.Username = e.UserName;
 
-                await UserEventReceviedAsync(userEvent);
+                await UserEventReceivedAsync(userEvent);
             }
             else if(screenSaverIsOn == true && e.EventType == ProcessEventsDefs.PE_PROCESS_ENDED && e.Pid == screenSaverPid)
             {
@@ -275,7 +275,7 @@ namespace Fenrerix.MacOS.DataSource
                 userEvent.Sid = e.Sid;
                 userEvent.Username = e.UserName;
 
-                await UserEventReceviedAsync(userEvent);
+                await UserEventReceivedAsync(userEvent);
             }
             else if(e.Path.Equals("/System/Library/CoreServices/loginwindow.app/Contents/MacOS/loginwindow") && e.EventType == ProcessEventsDefs.PE_PROCESS_ACTIVATED)
             {

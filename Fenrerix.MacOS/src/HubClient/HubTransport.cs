@@ -303,10 +303,10 @@ namespace Fenrerix.MacOS.HubClient
 
         private async Task<(bool result, string message)> SocketReadStringAsync(long size, CancellationToken cancellationToken)
         {
-            var r = await SocketReadAsync(size, cancellationToken);
+            var readResult = await SocketReadAsync(size, cancellationToken);
             // On failure the empty array decodes to an empty string, so callers must check the
             // result flag.
-            return (r.result, Encoding.UTF8.GetString(r.messageBytes));
+            return (readResult.result, Encoding.UTF8.GetString(readResult.messageBytes));
         }
     }
 }

@@ -24,15 +24,15 @@ namespace Fenrerix.MacOS.HubClient
             int payloadLength = 12 + responseBytes.Length;
             byte[] payload = new byte[payloadLength];
 
-            int r = 0;
+            int offset = 0;
             // Total bytes to follow
-            Buffer.BlockCopy(BitConverter.GetBytes(responseBytes.Length + 4L), 0, payload, r, 8);
-            r += 8;
+            Buffer.BlockCopy(BitConverter.GetBytes(responseBytes.Length + 4L), 0, payload, offset, 8);
+            offset += 8;
             // The int overload yields exactly 4 bytes, in machine byte order like the length
             // field.
-            Buffer.BlockCopy(BitConverter.GetBytes(1501), 0, payload, r, 4);
-            r += 4;
-            Buffer.BlockCopy(responseBytes, 0, payload, r, responseBytes.Length);
+            Buffer.BlockCopy(BitConverter.GetBytes(1501), 0, payload, offset, 4);
+            offset += 4;
+            Buffer.BlockCopy(responseBytes, 0, payload, offset, responseBytes.Length);
             return payload;
         }
 

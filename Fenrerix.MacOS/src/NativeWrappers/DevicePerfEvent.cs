@@ -209,7 +209,7 @@ namespace Fenrerix.MacOS.NativeWrappers
             tmpGPUStr = GPUPerfInfos.Aggregate(tmpGPUStr, (current, gpuPerfInfo) => current + $"{gpuPerfInfo}" + ", ").TrimEnd(charsToTrim);
             string tmpBatteryStr = (BatteryPerfInfos.Count > 0) ? string.Empty : "\"NA\"";
             // Same join and trim as for GPUs.
-            tmpBatteryStr = BatteryPerfInfos.Aggregate(tmpBatteryStr, (current, batterPerfInfo) => current + $"{batterPerfInfo}" + ", ").TrimEnd(charsToTrim);
+            tmpBatteryStr = BatteryPerfInfos.Aggregate(tmpBatteryStr, (current, batteryPerfInfo) => current + $"{batteryPerfInfo}" + ", ").TrimEnd(charsToTrim);
 
             // Free-form log text; several separators and quotes are not strict JSON, so parsers
             // must not depend on it.

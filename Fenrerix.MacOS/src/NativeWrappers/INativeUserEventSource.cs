@@ -1,10 +1,10 @@
 namespace Fenrerix.MacOS.NativeWrappers
 {
     /// <summary>
-    /// Source of native user events; the event name keeps its existing spelling.
+    /// Source of native user events.
     /// </summary>
     public interface INativeUserEventSource: IDisposable
     {
-        public event EventHandler<UserEvent> UserEventRecevied;
+        public event EventHandler<UserEvent> UserEventReceived;
     }
 }

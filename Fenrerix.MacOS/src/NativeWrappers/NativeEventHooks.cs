@@ -226,7 +226,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
         this._appCrashEventsHook = new AppCrashEventsCallback(HandleAppCrashEvent);
         this._systemCrashEventsHook = new SystemCrashEventsCallback(HandleSystemCrashEvent);
         this._appHangEventsHook = new AppHangEventsCallback(HandleAppHangEvent);
-        this._assetEventsHook = new AssetEventsCallback(HandlerAssetEvent);
+        this._assetEventsHook = new AssetEventsCallback(HandleAssetEvent);
         this._systemUpdateEventsHook = new SystemUpdateEventsCallback(HandleSystemUpdateEvent);
         this._serviceEventsHook = new ServiceEventsCallback(HandleServiceEvent);
         this._resourceConsumerEventsHook = new ResourceConsumerEventsCallback(HandleResourceConsumerEvent);
@@ -307,7 +307,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
   /// <summary>
   /// The user and device performance subscribers, as the event sources declare them.
   /// </summary>
-  public event EventHandler<UserEvent>? UserEventRecevied;
+  public event EventHandler<UserEvent>? UserEventReceived;
   public event EventHandler<DevicePerfEvent>? DevicePerfEventReceived;
   
   /// <summary>
@@ -437,11 +437,11 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
 
   public void AddUserEventHandler(EventHandler<UserEvent> handler)
   {
-    this.UserEventRecevied += handler;
+    this.UserEventReceived += handler;
   }
   public void RemoveUserEventHandler(EventHandler<UserEvent> handler)
   {
-    this.UserEventRecevied -= handler;
+    this.UserEventReceived -= handler;
   }
 
   public void AddDevicePerfEventHandler(EventHandler<DevicePerfEvent> handler)
@@ -777,7 +777,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
   /// Same pattern as HandleProcessEvent: local copy, drop when there are no subscribers, convert,
   /// raise.
   /// </summary>
-  private void HandlerAssetEvent(ref AssetEventData eventData)
+  private void HandleAssetEvent(ref AssetEventData eventData)
   {
     var handler = this.AssetEventHandler;
     if (handler == null)
@@ -827,7 +827,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
 
   private void HandleUserEvent(ref UserEventData eventData)
   {
-    var handler = this.UserEventRecevied;
+    var handler = this.UserEventReceived;
     if (handler == null)
       return;
     handler((object) this, UserEvent.FromNative(eventData));

@@ -294,7 +294,7 @@ namespace Fenrerix.MacOS.NativeWrappers
             return Marshal.PtrToStringAnsi(_dot11Bssid) ?? string.Empty;
         }
 
-        public string Dot11BssIpv4address()
+        public string Dot11BssIpv4Address()
         {
             return Marshal.PtrToStringAnsi(_dot11BssIpv4address) ?? string.Empty;
         }

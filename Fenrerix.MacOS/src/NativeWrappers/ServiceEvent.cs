@@ -85,8 +85,8 @@ namespace Fenrerix.MacOS.NativeWrappers
             var argList = new string[NArgs];
             for (int i=0; i < NArgs; i++)
             {
-                var x = (char**)Args.ToPointer();
-                var ptr = *(x+i);
+                var argPointers = (char**)Args.ToPointer();
+                var ptr = *(argPointers+i);
                 var arg = new IntPtr(ptr);
                 // PtrToStringAuto follows the platform default encoding, which differs from the
                 // ANSI reads used for the other fields.

@@ -239,12 +239,12 @@ public class EventDecorationAttributesGetter : IEventDecorationAttributesGetter
 
         try
         {
-            const string productName = "/usr/bin/plutil";
+            const string plutilPath = "/usr/bin/plutil";
             // Converts the system version plist to JSON on stdout ("-o -") so it can be parsed
             // without a plist reader.
             const string arguments = "-convert json /System/Library/CoreServices/SystemVersion.plist -o -";
 
-            BufferedCommandResult result = Cli.Wrap(productName)
+            BufferedCommandResult result = Cli.Wrap(plutilPath)
                 .WithArguments(arguments)
                 .ExecuteBufferedAsync().Task.Result;
 

@@ -334,7 +334,7 @@ public class IntelligenceFormatter : ITargetFormatter
     {
         var timeStamp = DateTime.UtcNow;
 
-        if (long.TryParse(value, out var strDate))
+        if (long.TryParse(value, out var epochTime))
         {
             // UtcNow only creates the Timestamp; both of its fields are overwritten next.
             dataField.FieldDateTime = timeStamp.ToTimestamp();
@@ -342,10 +342,10 @@ public class IntelligenceFormatter : ITargetFormatter
             // On Windows the value is split by 10^9, so 5,250,000,000 gives 5 s and 250,000,000
             // ns. Elsewhere it is milliseconds, so 5,250 gives 5 s and 250,000,000 ns.
             epochTimestamp.Seconds =
-                RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? (strDate / WindowsTriggerTimeMultiplicationFactor) : (strDate / 1000);
+                RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? (epochTime / WindowsTriggerTimeMultiplicationFactor) : (epochTime / 1000);
             epochTimestamp.Nanos = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                ? (int)(strDate % WindowsTriggerTimeMultiplicationFactor)
-                : (int)((strDate % 1000) * 1000000);
+                ? (int)(epochTime % WindowsTriggerTimeMultiplicationFactor)
+                : (int)((epochTime % 1000) * 1000000);
             logger.LogDebug(
                 "{Name} = (Timestamp) seconds (INT64) = {Seconds} nanos (INT32) = {Nanos}",
                 name,
@@ -381,13 +381,13 @@ public class IntelligenceFormatter : ITargetFormatter
     private void AddTimeStampValue(string name, string value, ValueField dataField)
     {
         var timeStamp = DateTime.UtcNow;
-        if (long.TryParse(value, out var strDate))
+        if (long.TryParse(value, out var epochTime))
         {
             // This is always milliseconds, on every platform: 5,250 gives 5 s and 250,000,000 ns.
             dataField.FieldDateTime = timeStamp.ToTimestamp();
             var epochTimestamp = dataField.FieldDateTime;
-            epochTimestamp.Seconds = strDate / 1000;
-            epochTimestamp.Nanos = (int)((strDate % 1000) * 1000000);
+            epochTimestamp.Seconds = epochTime / 1000;
+            epochTimestamp.Nanos = (int)((epochTime % 1000) * 1000000);
             logger.LogDebug(
                 "{Name} = (Timestamp) seconds (INT64) = {Seconds}  nanos (INT32) = {Nanos}",
                 name,
