@@ -4,8 +4,6 @@ using Newtonsoft.Json;
 
 namespace Fenrerix.Common.HubClient
 {
-   using static HubSettings;
-
    [ExcludeFromCodeCoverage]
    public class HubSettings : ValueObject
    {

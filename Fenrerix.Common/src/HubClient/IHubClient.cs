@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 
 namespace Fenrerix.Common.HubClient
 {
-   using static HubSettings;
-
    /// <summary>
    /// Holds the current hub settings, raises an event with new ones, and can be asked to refresh.
    /// </summary>

@@ -2,7 +2,6 @@ using Fenrerix.Common.HubClient;
 using Fenrerix.Common.Utils;
 using System.IO;
 using System.Linq;
-using EventDecorationAttributes = Fenrerix.Common.Utils.EventDecorationAttributes;
 
 namespace Fenrerix.Common.Targets;
 

@@ -2,8 +2,6 @@ using System.Threading.Tasks;
 
 namespace Fenrerix.Common.UemClient
 {
-   using static IntelligenceAuthToken;
-
    public interface IIntelligenceAuthTokenProvider
    {
       /// <summary>

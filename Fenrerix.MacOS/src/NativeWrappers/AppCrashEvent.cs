@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Linq.Expressions;
 using Fenrerix.Common.Targets;
 
 namespace Fenrerix.MacOS.NativeWrappers

@@ -39,14 +39,13 @@ namespace Fenrerix.MacOS.NativeWrappers
         /// spaces; it is meant for log output.
         /// </summary>
         public override string ToString() {
-            String event_as_string = $"{{ \"EventType\" : \"{this.EventType}\", " +
-                                     $"\"EventName\" : \"{this.EventName}\", " +
-                                     $"\"AppName\" : {this.Application}, " +
-                                     $"\"AppPath\" : {this.AppPath}, " +
-                                     $"\"AppVendor\" : {this.AppPublisher}, " +
-                                     $"\"AppVersion\" : {this.AppVersion}, " +
-                                     $"\"HangDuration\" : {this.AppHangDuration} }}";
-            return event_as_string;
+            return $"{{ \"EventType\" : \"{this.EventType}\", " +
+                   $"\"EventName\" : \"{this.EventName}\", " +
+                   $"\"AppName\" : {this.Application}, " +
+                   $"\"AppPath\" : {this.AppPath}, " +
+                   $"\"AppVendor\" : {this.AppPublisher}, " +
+                   $"\"AppVersion\" : {this.AppVersion}, " +
+                   $"\"HangDuration\" : {this.AppHangDuration} }}";
         }
 
         /// <summary>

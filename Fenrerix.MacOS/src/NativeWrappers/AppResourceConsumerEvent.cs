@@ -37,17 +37,16 @@ namespace Fenrerix.MacOS.NativeWrappers
         /// log line rather than parseable JSON.
         /// </summary>
         public override string ToString() {
-            var eventString = "{" + $"\"EventType\" : \"{EventType}\", \"EventName\" : \"{EventName}\", "
-                                  + $"\"trigger_time\" : \"{Timestamp}\", "
-                                  + $"\"{AttributeNames.ProcessCount}\" : \"{ProcessCount}\", "
-                                  + $"\"{AttributeNames.ProcessorUsagePercentage}\" : \"{CpuUsagePercent}\" "
-                                  + $"\"{AttributeNames.MemoryUsagePercentage}\" : \"{MemoryUsagePercent}\" "
-                                  + $"\"{AttributeNames.DiskIOBytesSec}\" : \"{DiskIOBytesPerSec}\" "
-                                  + $"\"{AttributeNames.User}\" : \"{User}\" "
-                                  + $"\"{AttributeNames.PackageName}\" : \"{PackageName}\" "
-                                  + $"\"{AttributeNames.ProcessName}\" : \"{ProcessName}\" "
-                                  + "}";
-            return eventString;
+            return "{" + $"\"EventType\" : \"{EventType}\", \"EventName\" : \"{EventName}\", "
+                       + $"\"trigger_time\" : \"{Timestamp}\", "
+                       + $"\"{AttributeNames.ProcessCount}\" : \"{ProcessCount}\", "
+                       + $"\"{AttributeNames.ProcessorUsagePercentage}\" : \"{CpuUsagePercent}\" "
+                       + $"\"{AttributeNames.MemoryUsagePercentage}\" : \"{MemoryUsagePercent}\" "
+                       + $"\"{AttributeNames.DiskIOBytesSec}\" : \"{DiskIOBytesPerSec}\" "
+                       + $"\"{AttributeNames.User}\" : \"{User}\" "
+                       + $"\"{AttributeNames.PackageName}\" : \"{PackageName}\" "
+                       + $"\"{AttributeNames.ProcessName}\" : \"{ProcessName}\" "
+                       + "}";
         }
 
         /// <summary>

@@ -40,16 +40,15 @@ namespace Fenrerix.MacOS.NativeWrappers
         /// this log text.
         /// </summary>
         public override string ToString() {
-            String event_as_string = $"{{ \"EventType\" : \"{this.EventType}\", " +
-                                     $"\"EventName\" : \"{this.EventName}\", " +
-                                     $"\"Pid\" : {this.Pid}," +
-                                     $"\"AppName\" : {this.Application}, " +
-                                     $"\"AppPath\" : {this.AppPath}, " +
-                                     $"\"User\" : {this.User}, " +
-                                     $"\"AppVendor\" : {this.AppPublisher}, " +
-                                     $"\"AppVersion\" : {this.AppVersion}, " +
-                                     $"\"UnresponsiveDuration\" : {this.AppUnresponsiveDuration} }}";
-            return event_as_string;
+            return $"{{ \"EventType\" : \"{this.EventType}\", " +
+                   $"\"EventName\" : \"{this.EventName}\", " +
+                   $"\"Pid\" : {this.Pid}," +
+                   $"\"AppName\" : {this.Application}, " +
+                   $"\"AppPath\" : {this.AppPath}, " +
+                   $"\"User\" : {this.User}, " +
+                   $"\"AppVendor\" : {this.AppPublisher}, " +
+                   $"\"AppVersion\" : {this.AppVersion}, " +
+                   $"\"UnresponsiveDuration\" : {this.AppUnresponsiveDuration} }}";
         }
 
         /// <summary>

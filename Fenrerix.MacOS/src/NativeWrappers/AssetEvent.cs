@@ -38,15 +38,14 @@ namespace Fenrerix.MacOS.NativeWrappers
         }
 
         public override string ToString() {
-            String event_as_string = $"{{ \"EventType\" : \"{this.EventType}\", " +
-                                     $"\"Processor\" : {this.Processor}, " +
-                                     $"\"FirmwareVersion\" : {this.FirmwareVersion}, " +
-                                     $"\"SystemType\" : {this.SystemType}, " +
-                                     $"\"TimeZone\" : {this.TimeZone}, " +
-                                     $"\"MemoryBytes\" : {this.MemoryBytes}, " +
-                                     $"\"DiskFreeSpace\": {this.DiskFreeSpace}, " +
-                                     $"\"DiskFreeSpacePercentage\": {this.DiskFreeSpacePercentage} }}";
-            return event_as_string;
+            return $"{{ \"EventType\" : \"{this.EventType}\", " +
+                   $"\"Processor\" : {this.Processor}, " +
+                   $"\"FirmwareVersion\" : {this.FirmwareVersion}, " +
+                   $"\"SystemType\" : {this.SystemType}, " +
+                   $"\"TimeZone\" : {this.TimeZone}, " +
+                   $"\"MemoryBytes\" : {this.MemoryBytes}, " +
+                   $"\"DiskFreeSpace\": {this.DiskFreeSpace}, " +
+                   $"\"DiskFreeSpacePercentage\": {this.DiskFreeSpacePercentage} }}";
         }
 
         /// <summary>

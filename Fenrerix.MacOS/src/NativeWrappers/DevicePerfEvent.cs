@@ -44,12 +44,11 @@ namespace Fenrerix.MacOS.NativeWrappers
             /// </summary>
             public Dictionary<string, string> DataDictionary()
             {
-                Dictionary<string, string> dict = new()
+                return new()
                 {
                     ["Name"] = Name,
                     ["Usage"] = Convert.ToString(Usage)
                 };
-                return dict;
             }
         }
 
@@ -115,14 +114,12 @@ namespace Fenrerix.MacOS.NativeWrappers
             /// </summary>
             public Dictionary<string, string> DataDictionary()
             {
-                Dictionary<string, string> dict = new()
+                return new()
                 {
                     ["ChargeRate"] = Convert.ToString(ChargeRate),
                     ["DischargeRate"] = Convert.ToString(DischargeRate),
                     ["RemainingCapacity"] = Convert.ToString(RemainingCapacity)
                 };
-
-                return dict;
             }
         }
 

@@ -37,20 +37,19 @@ namespace Fenrerix.MacOS.NativeWrappers
 		/// logging only.
 		/// </summary>
 		public override string ToString() {
-			var eventString = "{" + $"\"event_type\" : \"{EventType}\", \"event_name\" : \"{EventName}\", "
-			                      + $"\"trigger_time\" : \"{Timestamp}\", "
-			                      + $"\"{AttributeNames.ProcessorUsagePercentage}\" : \"{CpuUsagePercent}\" "
-			                        + $"\"{AttributeNames.MemoryUsagePercentage}\" : \"{MemoryUsagePercent}\" "
-			                        + $"\"{AttributeNames.DiskIOBytesSec}\" : \"{DiskIOBytesPerSec}\" "
-			                        + $"\"{AttributeNames.NetworkInterfaceBytesSec}\" : \"{NetworkInterfaceBytesPerSec}\" "
-			                        + $"\"{AttributeNames.GpuName0}\" : \"{GpuName0}\" "
-			                        + $"\"{AttributeNames.GpuUsagePercentage0}\" : \"{GpuUsagePercent0}\" "
-			                        + $"\"{AttributeNames.GpuName1}\" : \"{GpuName1}\" "
-			                        + $"\"{AttributeNames.GpuUsagePercentage1}\" : \"{GpuUsagePercent1}\" "
-			                        + $"\"{AttributeNames.GpuName2}\" : \"{GpuName2}\" "
-			                        + $"\"{AttributeNames.GpuUsagePercentage2}\" : \"{GpuUsagePercent2}\" "
-			                        + "}";
-			return eventString;
+			return "{" + $"\"event_type\" : \"{EventType}\", \"event_name\" : \"{EventName}\", "
+			           + $"\"trigger_time\" : \"{Timestamp}\", "
+			           + $"\"{AttributeNames.ProcessorUsagePercentage}\" : \"{CpuUsagePercent}\" "
+			             + $"\"{AttributeNames.MemoryUsagePercentage}\" : \"{MemoryUsagePercent}\" "
+			             + $"\"{AttributeNames.DiskIOBytesSec}\" : \"{DiskIOBytesPerSec}\" "
+			             + $"\"{AttributeNames.NetworkInterfaceBytesSec}\" : \"{NetworkInterfaceBytesPerSec}\" "
+			             + $"\"{AttributeNames.GpuName0}\" : \"{GpuName0}\" "
+			             + $"\"{AttributeNames.GpuUsagePercentage0}\" : \"{GpuUsagePercent0}\" "
+			             + $"\"{AttributeNames.GpuName1}\" : \"{GpuName1}\" "
+			             + $"\"{AttributeNames.GpuUsagePercentage1}\" : \"{GpuUsagePercent1}\" "
+			             + $"\"{AttributeNames.GpuName2}\" : \"{GpuName2}\" "
+			             + $"\"{AttributeNames.GpuUsagePercentage2}\" : \"{GpuUsagePercent2}\" "
+			             + "}";
 		}
 
 		/// <summary>

@@ -738,7 +738,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.ProcessEventHandler;
     if (handler == null)
       return;
-    handler((object) this, ProcessEvent.FromNative(eventData));
+    handler(this, ProcessEvent.FromNative(eventData));
   }
 
   private void HandleAppChangeEvent(ref AppChangeEventData eventData)
@@ -746,7 +746,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.AppChangeEventHandler;
     if (handler == null)
       return;
-    handler((object) this, AppChangeEvent.FromNative(eventData));
+    handler(this, AppChangeEvent.FromNative(eventData));
   }
 
   private void HandleAppCrashEvent(ref AppCrashEventData eventData)
@@ -754,7 +754,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.AppCrashEventHandler;
     if (handler == null)
       return;
-    handler((object) this, AppCrashEvent.FromNative(eventData));
+    handler(this, AppCrashEvent.FromNative(eventData));
   }
 
   private void HandleSystemCrashEvent(ref SystemCrashEventData eventData)
@@ -762,7 +762,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.SystemCrashEventHandler;
     if (handler == null)
       return;
-    handler((object) this, SystemCrashEvent.FromNative(eventData));
+    handler(this, SystemCrashEvent.FromNative(eventData));
   }
 
   private void HandleAppHangEvent(ref AppHangEventData eventData)
@@ -770,7 +770,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.AppHangEventHandler;
     if (handler == null)
       return;
-    handler((object) this, AppHangEvent.FromNative(eventData));
+    handler(this, AppHangEvent.FromNative(eventData));
   }
 
   /// <summary>
@@ -782,7 +782,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.AssetEventHandler;
     if (handler == null)
       return;
-    handler((object) this, AssetEvent.FromNative(eventData));
+    handler(this, AssetEvent.FromNative(eventData));
   }
 
   private void HandleSystemUpdateEvent(ref SystemUpdateEventData eventData)
@@ -790,7 +790,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.SystemUpdateEventHandler;
     if (handler == null)
       return;
-    handler((object) this, SystemUpdateEvent.FromNative(eventData));
+    handler(this, SystemUpdateEvent.FromNative(eventData));
   }
 
   private void HandleServiceEvent(ref ServiceEventData eventData)
@@ -798,7 +798,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.ServiceEventHandler;
     if (handler == null)
       return;
-    handler((object) this, ServiceEvent.FromNative(eventData));
+    handler(this, ServiceEvent.FromNative(eventData));
   }
 
   private void HandleResourceConsumerEvent(ref ResourceConsumerEventData eventData)
@@ -806,7 +806,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.ResourceConsumerEventHandler;
     if (handler == null)
       return;
-    handler((object) this, ResourceConsumerEvent.FromNative(eventData));
+    handler(this, ResourceConsumerEvent.FromNative(eventData));
   }
 
   private void HandleNetworkAdapterEvent(ref NetworkAdapterData eventData)
@@ -814,7 +814,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.NetworkAdapterEventHandler;
     if (handler == null)
       return;
-    handler((object) this, NetworkAdapterEvent.FromNative(eventData));
+    handler(this, NetworkAdapterEvent.FromNative(eventData));
   }
 
   private void HandleNetworkEvent(ref NetEventL2Data eventData)
@@ -822,7 +822,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.NetworkEventHandler;
     if (handler == null)
       return;
-    handler((object) this, NetworkEvent.FromNative(eventData));
+    handler(this, NetworkEvent.FromNative(eventData));
   }
 
   private void HandleUserEvent(ref UserEventData eventData)
@@ -830,7 +830,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.UserEventReceived;
     if (handler == null)
       return;
-    handler((object) this, UserEvent.FromNative(eventData));
+    handler(this, UserEvent.FromNative(eventData));
   }
 
   private void HandleDevicePerfEvent(ref DevicePerfEventData eventData)
@@ -838,7 +838,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.DevicePerfEventReceived;
     if (handler == null)
       return;
-    handler((object) this, DevicePerfEvent.FromNative(eventData));
+    handler(this, DevicePerfEvent.FromNative(eventData));
   }
 
   private void HandleAppUnresponsiveEvent(ref AppUnresponsiveEventData eventData)
@@ -846,7 +846,7 @@ public class NativeEventHooks : INativeEventHooks, INativeUserEventSource, INati
     var handler = this.AppUnresponsiveEventHandler;
     if (handler == null)
       return;
-    handler((object) this, AppUnresponsiveEvent.FromNative(eventData));
+    handler(this, AppUnresponsiveEvent.FromNative(eventData));
   }
 
   #endregion

@@ -382,7 +382,7 @@ namespace Fenrerix.MacOS.NativeWrappers
         /// </summary>
         public static NetworkAdapterEvent FromNative(NetworkAdapterData native)
         {
-            var shim = new NetworkAdapterEvent
+            return new NetworkAdapterEvent
             {
                 NicDescription = native.GetNicDescription(),
                 NicModel = native.GetNicModel(),
@@ -390,13 +390,11 @@ namespace Fenrerix.MacOS.NativeWrappers
                 NicType = native.GetNicType(),
                 PhysicalAddress = native.GetPhysicalAddress()
             };
-
-            return shim;
         }
 
         public Dictionary<string, string> DataDictionary()
         {
-            var data = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 ["event_type"] = EventType,
                 [NetworkAttributeName.NicDescription] = NicDescription,
@@ -405,8 +403,6 @@ namespace Fenrerix.MacOS.NativeWrappers
                 [NetworkAttributeName.NicType] = NicType,
                 [NetworkAttributeName.PhysicalAddress] = PhysicalAddress,
             };
-            
-            return data;
         }
         
         /// <summary>
@@ -480,7 +476,7 @@ namespace Fenrerix.MacOS.NativeWrappers
         /// </summary>
         public static NetworkEvent FromNative(NetEventL2Data native)
         {
-            var item = new NetworkEvent
+            return new NetworkEvent
             {
                 Type = native.EventType,
                 NicDescription = native.CommonInfo.GetNicDescription(),
@@ -504,8 +500,6 @@ namespace Fenrerix.MacOS.NativeWrappers
                 L2TxAvgBps = native.L2StatsInfo.L2TxAvgBps,
                 L2TxLinkSpeedBitsPs = native.L2StatsInfo.L2TxLinkSpeedBitsPs,
             };
-
-            return item;
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace Fenrerix.MacOS.NativeWrappers
             
             // Loop is bounded by the reported count, not the array length; a count larger than the
             // marshalled array throws IndexOutOfRange, and a count of zero gives an empty list.
-            for (var i = 0; i < (uint)native.AppResourceConsumerCount; i++)
+            for (var i = 0; i < native.AppResourceConsumerCount; i++)
             {
                 var appConsumer = new AppResourceConsumerEvent
                 {
@@ -73,13 +73,11 @@ namespace Fenrerix.MacOS.NativeWrappers
                 appConsumers.Add(appConsumer);
             }
 
-            var shim = new ResourceConsumerEvent
+            return new ResourceConsumerEvent
             {
                 DeviceConsumerEvent = deviceConsumer,
                 AppConsumerEvents = appConsumers
             };
-
-            return shim;
         }
 
         /// <summary>

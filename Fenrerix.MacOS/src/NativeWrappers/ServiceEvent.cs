@@ -186,7 +186,7 @@ namespace Fenrerix.MacOS.NativeWrappers
 
         public static ServiceEvent FromNative(ServiceEventData native)
         {
-            var item = new ServiceEvent
+            return new ServiceEvent
             {
                 ServiceName = native.GetServiceName(),
                 ImageName = native.GetImageName(),
@@ -195,8 +195,6 @@ namespace Fenrerix.MacOS.NativeWrappers
                 Type = native.EventType,
                 Pid = native.Pid
             };
-
-            return item;
         }
 
         /// <summary>

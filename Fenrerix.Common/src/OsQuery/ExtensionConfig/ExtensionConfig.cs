@@ -1,5 +1,3 @@
-using Fenrerix.Common.OsQuery.ExtensionConfig;
-
 namespace Fenrerix.Common.OsQuery.ExtensionConfig
 {
    /// <summary>

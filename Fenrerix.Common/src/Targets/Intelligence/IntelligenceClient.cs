@@ -418,8 +418,7 @@ public class IntelligenceClient : IEventProxy, IFenrerixRemoteConfigProvider
     {
         try
         {
-            string tmp = JToken.Parse(jsonString).ToString(Formatting.Indented);
-            logger.LogInformation("\n{prefix} {beatified}", prefix, tmp);
+            logger.LogInformation("\n{prefix} {beautified}", prefix, JToken.Parse(jsonString).ToString(Formatting.Indented));
         }
         catch (Exception e)
         {
