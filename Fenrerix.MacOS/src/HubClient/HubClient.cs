@@ -16,7 +16,7 @@ namespace Fenrerix.MacOS.HubClient
     public class HubClient : IHubClient
     {
         private const string TelemetryPermissionSettingsFileName = "telemetrySettings.json";
-        private const int ConfigurationUpdateMessageType = 1501;
+        internal const int ConfigurationUpdateMessageType = 1501;
 
         private readonly object syncObj = new();
         private readonly string cachePath;

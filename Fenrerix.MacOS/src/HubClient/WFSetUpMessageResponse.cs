@@ -30,7 +30,7 @@ namespace Fenrerix.MacOS.HubClient
             offset += 8;
             // The int overload yields exactly 4 bytes, in machine byte order like the length
             // field.
-            Buffer.BlockCopy(BitConverter.GetBytes(1501), 0, payload, offset, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(HubClient.ConfigurationUpdateMessageType), 0, payload, offset, 4);
             offset += 4;
             Buffer.BlockCopy(responseBytes, 0, payload, offset, responseBytes.Length);
             return payload;
