@@ -546,22 +546,22 @@ namespace Fenrerix.MacOS.NativeWrappers
                 case 0: // Type = L2_CONNECTED
                 case 2: // Type = L2_RECONFIGURED
                     data[NetworkAttributeName.Ipv4Enabled] = Convert.ToString(Ipv4Enabled);
-                    data[NetworkAttributeName.Ipv4Addresses] = Convert.ToString(Ipv4Addresses);
+                    data[NetworkAttributeName.Ipv4Addresses] = Ipv4Addresses;
                     data[NetworkAttributeName.Ipv6Enabled] = Convert.ToString(Ipv6Enabled);
-                    data[NetworkAttributeName.Ipv6Addresses] = Convert.ToString(Ipv6Addresses);
+                    data[NetworkAttributeName.Ipv6Addresses] = Ipv6Addresses;
 
                     // Exact, case-sensitive comparison; any other spelling of the adapter type is
                     // treated as wired and the 802.11 keys are left out.
                     if (NicType == "Wireless")
                     {
-                        data[NetworkAttributeName.Dot11AvailableModes] = Convert.ToString(Dot11AvailableModes);
+                        data[NetworkAttributeName.Dot11AvailableModes] = Dot11AvailableModes;
                         data[NetworkAttributeName.Dot11Channel] = Convert.ToString(Dot11Channel);
                         data[NetworkAttributeName.Dot11Frequency] = Convert.ToString(Dot11Frequency);
-                        data[NetworkAttributeName.Dot11Mode] = Convert.ToString(Dot11Mode);
+                        data[NetworkAttributeName.Dot11Mode] = Dot11Mode;
                         data[NetworkAttributeName.Dot11Rssi] = Convert.ToString(Dot11Rssi);
-                        data[NetworkAttributeName.Dot11SecurityStandard] = Convert.ToString(Dot11SecurityStandard);
+                        data[NetworkAttributeName.Dot11SecurityStandard] = Dot11SecurityStandard;
                         data[NetworkAttributeName.Dot11SignalQuality] = Convert.ToString(Dot11SignalQuality);
-                        data[NetworkAttributeName.Dot11Ssid] = Convert.ToString(Dot11Ssid);
+                        data[NetworkAttributeName.Dot11Ssid] = Dot11Ssid;
                     }
                     break;
                 // On disconnect only signal readings are kept; addresses and link details are

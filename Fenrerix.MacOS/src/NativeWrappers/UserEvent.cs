@@ -176,7 +176,7 @@ namespace Fenrerix.MacOS.NativeWrappers
             }
             else
             {
-                dict["user"] = Convert.ToString(Username);
+                dict["user"] = Username;
                 dict["trigger_time"] = Convert.ToString(Timestamp);
             }
             // Applied after the branch above; since Logon is never "devices", this adds result to
